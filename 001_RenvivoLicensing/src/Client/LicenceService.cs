@@ -286,7 +286,7 @@ public sealed class LicenceService
 
     /// <summary>Non-blocking notice line; null while support is current.</summary>
     public string? RenewalNotice()
-        => Status?.SupportState == SupportState.Current ? null : Status?.CustomerMessage;
+        => Status?.SupportState == SupportState.Active ? null : Status?.CustomerMessage;
 
     // --- persistence -------------------------------------------------------
 

@@ -1,0 +1,21 @@
+#!/usr/bin/env bash
+# Builds both parts and runs every test, with the stand-ins under stubs/ and a local SMTP server
+# (Debian's python3-aiosmtpd) running on 127.0.0.1 for as long as the tests run.
+set -euo pipefail
+cd "$(dirname "$0")"
+
+# The settings the tests and the example read: every server is on this machine.
+export RENVIVO_LICENCE_URL="${RENVIVO_LICENCE_URL:-http://127.0.0.1:5071/}"
+export RENVIVO_SMTP_PORT="${RENVIVO_SMTP_PORT:-2525}"
+
+dotnet build GarroTo.slnx -nologo -v q
+
+pids=()
+trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
+start() { "$@" >/dev/null 2>&1 & pids+=($!); }
+wait_port() { for _ in $(seq 1 100); do (echo >"/dev/tcp/127.0.0.1/$1") 2>/dev/null && return 0; sleep 0.2; done; echo "port $1 did not open" >&2; return 1; }
+
+start /usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$RENVIVO_SMTP_PORT"
+wait_port "$RENVIVO_SMTP_PORT"
+
+dotnet test GarroTo.slnx --no-build -nologo
