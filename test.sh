@@ -7,6 +7,7 @@ cd "$(dirname "$0")"
 # The settings the tests and the example read: every server is on this machine.
 export RENVIVO_LICENCE_URL="${RENVIVO_LICENCE_URL:-http://127.0.0.1:5071/}"
 export RENVIVO_SMTP_PORT="${RENVIVO_SMTP_PORT:-2525}"
+export RENVIVO_BILLSHARE_URL="${RENVIVO_BILLSHARE_URL:-http://127.0.0.1:5072/}"
 
 dotnet build GarroTo.slnx -nologo -v q
 
@@ -17,5 +18,10 @@ wait_port() { for _ in $(seq 1 100); do (echo >"/dev/tcp/127.0.0.1/$1") 2>/dev/n
 
 start /usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$RENVIVO_SMTP_PORT"
 wait_port "$RENVIVO_SMTP_PORT"
+
+# The stand-in for the vendor's bill page service (stores each PDF and serves it at the address it returns).
+billshare_port="${RENVIVO_BILLSHARE_URL##*:}"; billshare_port="${billshare_port%%/*}"
+start dotnet stubs/BillShareServer/bin/Debug/net10.0/BillShareServer.dll --urls "$RENVIVO_BILLSHARE_URL"
+wait_port "$billshare_port"
 
 dotnet test GarroTo.slnx --no-build -nologo
