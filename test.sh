@@ -18,4 +18,9 @@ wait_port() { for _ in $(seq 1 100); do (echo >"/dev/tcp/127.0.0.1/$1") 2>/dev/n
 start /usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$RENVIVO_SMTP_PORT"
 wait_port "$RENVIVO_SMTP_PORT"
 
+# The stand-in for the vendor's licence server (always refuses), on the URL the tests read.
+licence_port="${RENVIVO_LICENCE_URL##*:}"; licence_port="${licence_port%%/*}"
+start dotnet stubs/LicenceServer/bin/Debug/net10.0/LicenceServer.dll --urls "$RENVIVO_LICENCE_URL"
+wait_port "$licence_port"
+
 dotnet test GarroTo.slnx --no-build -nologo
