@@ -193,7 +193,7 @@ public static class LicencePolicy
         {
             LadderStage.Grace =>
                 $"Your {EditionCatalog.Get(edition).DisplayName} support ended on {lic.SupportExpiresOn:dd MMM yyyy}. Everything is still working. " +
-                $"Billing stops {LadderNoEditDays - (today.DayNumber - lic.SupportExpiresOn.DayNumber)} " +
+                $"Billing stops {LadderNoEditDays - (today.DayNumber - lic.SupportExpiresOn.DayNumber) + 1} " +
                 "days from now if it is not renewed — call RENVIVO. Renewing now still runs " +
                 $"your year on from {lic.SupportExpiresOn:dd MMM yyyy}, so every day you wait " +
                 "is a day of cover you have paid for and not used. If you would rather not renew, ask about moving to Basic: billing then never stops.",
