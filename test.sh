@@ -19,9 +19,10 @@ wait_port() { for _ in $(seq 1 100); do (echo >"/dev/tcp/127.0.0.1/$1") 2>/dev/n
 start /usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$RENVIVO_SMTP_PORT"
 wait_port "$RENVIVO_SMTP_PORT"
 
-# The stand-in for the vendor's bill page service (stores each PDF and serves it at the address it returns).
-billshare_port="${RENVIVO_BILLSHARE_URL##*:}"; billshare_port="${billshare_port%%/*}"
-start dotnet stubs/BillShareServer/bin/Debug/net10.0/BillShareServer.dll --urls "$RENVIVO_BILLSHARE_URL"
-wait_port "$billshare_port"
+# The stand-ins under stubs/, each on the URL the tests read:
+# the vendor's licence server (always refuses) and its bill page service (stores each PDF and serves it).
+stub() { local port="${2##*:}"; port="${port%%/*}"; start dotnet "stubs/$1/bin/Debug/net10.0/$1.dll" --urls "$2"; wait_port "$port"; }
+stub LicenceServer "$RENVIVO_LICENCE_URL"
+stub BillShareServer "$RENVIVO_BILLSHARE_URL"
 
 dotnet test GarroTo.slnx --no-build -nologo
