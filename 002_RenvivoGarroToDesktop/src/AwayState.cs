@@ -63,6 +63,9 @@ public sealed class AwayState
             {
                 var text = File.ReadAllText(path);
                 var state = JsonSerializer.Deserialize<AwayState>(text);
+                // A grant this computer's copy of the secret did not sign is not believed.
+                if (state != null && AwayCrypto.Verify(state.Grant, AwayCrypto.SecretIn(configDir), DateTime.UtcNow)
+                        is GrantCheck.NotOurs or GrantCheck.Malformed) state.Grant = null;
                 if (state != null) return state;
             }
         }

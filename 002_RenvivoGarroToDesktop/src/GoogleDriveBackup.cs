@@ -598,8 +598,8 @@ public static class GoogleDriveBackup
             System.Text.Encoding.UTF8, "application/json");
         using var res = await http.SendAsync(req).ConfigureAwait(false);
         if (!res.IsSuccessStatusCode) throw new InvalidOperationException(await GoogleError(res, "make the backup folder").ConfigureAwait(false));
-        var body = await res.Content.ReadAsStringAsync().ConfigureAwait(false);
-        st.FolderId = Str(JsonDocument.Parse(body).RootElement, "id");
+        var made = await res.Content.ReadAsStringAsync().ConfigureAwait(false);
+        st.FolderId = Str(JsonDocument.Parse(made).RootElement, "id");
         st.Uploads = new(); // a new folder has nothing of ours in it, whatever that one had
         return st.FolderId;
     }

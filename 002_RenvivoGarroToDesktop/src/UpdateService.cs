@@ -1,10 +1,10 @@
 using System.IO;
 using System.Net.Http;
 using System.Diagnostics;
+using System.IO.Compression;
 using System.Text;
 using Renvivo.Licensing.Client;
 using Renvivo.Licensing.Domain;
-using Renvivo.Licensing.Protection;
 
 namespace Renvivo.GarroTo.Desktop;
 
@@ -124,14 +124,14 @@ public sealed class UpdateService
         }
 
         var v = new UpdateVerifier(_keys).Verify(m, out var signed);
-        if (v != UpdateVerifyResult.Ok || signed is null)
+        if (v != UpdateVerifyResult.Valid || signed is null)
         {
             // Say which check actually went wrong.
             string why = v switch
             {
-                UpdateVerifyResult.UnknownKey  => $"signed by a key we do not recognise (id {m.KeyId}; we trust {string.Join(", ", _keys.Keys)})",
+                UpdateVerifyResult.UnknownKeyId => $"signed by a key we do not recognise (id {m.KeyId}; we trust {string.Join(", ", _keys.Keys)})",
                 UpdateVerifyResult.BadSignature => $"signature for key {m.KeyId} did not verify",
-                UpdateVerifyResult.BadHash      => "recorded hash is not a hash at all",
+                UpdateVerifyResult.Malformed    => "recorded hash is not a hash at all",
                 _ => v.ToString(),
             };
             Log($"REFUSED a manifest from {_manifestUrl}: {v} — {why}");
@@ -219,7 +219,7 @@ public sealed class UpdateService
 
         try
         {
-            var note = new { from = BuildInfo.Version, startedAt = DateTime.Now.ToString("O"), offer = stagedPath };
+            var note = new { from = BuildInfo.Version, appliedAt = DateTime.Now.ToString("O"), offer = stagedPath };
             Directory.CreateDirectory(_configDir);
             File.WriteAllText(Path.Combine(_configDir, "update-rollback.json"),
                 System.Text.Json.JsonSerializer.Serialize(note));
@@ -264,7 +264,7 @@ public sealed class UpdateService
         try
         {
             // The update IS the shutdown — without this the watchdog reads the quit as a crash.
-            Watchdog.MarkStopped(AppPaths.ConfigDir, clean: true);
+            Watchdog.MarkStopped(AppPaths.ConfigDir, stopped: true);
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(plan.Installer)
             {
                 Arguments = plan.Arguments, UseShellExecute = true
