@@ -7,6 +7,8 @@ cd "$(dirname "$0")"
 # The settings the tests and the example read: every server is on this machine.
 export RENVIVO_LICENCE_URL="${RENVIVO_LICENCE_URL:-http://127.0.0.1:5071/}"
 export RENVIVO_SMTP_PORT="${RENVIVO_SMTP_PORT:-2525}"
+export RENVIVO_UPDATE_URL="${RENVIVO_UPDATE_URL:-https://127.0.0.1:5073/download/latest-win7.json}"
+export RENVIVO_UPDATE_STUB_DIR="${RENVIVO_UPDATE_STUB_DIR:-$(mktemp -d)}"
 
 dotnet build GarroTo.slnx -nologo -v q
 
@@ -17,5 +19,9 @@ wait_port() { for _ in $(seq 1 100); do (echo >"/dev/tcp/127.0.0.1/$1") 2>/dev/n
 
 start /usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$RENVIVO_SMTP_PORT"
 wait_port "$RENVIVO_SMTP_PORT"
+
+# The stand-in for the update server (manifest, installer, Munim questions), serving RENVIVO_UPDATE_STUB_DIR.
+start dotnet stubs/UpdateServer/bin/Debug/net10.0/UpdateServer.dll --urls https://127.0.0.1:5073 --root "$RENVIVO_UPDATE_STUB_DIR"
+wait_port 5073
 
 dotnet test GarroTo.slnx --no-build -nologo
