@@ -8,6 +8,9 @@ cd "$(dirname "$0")"
 export RENVIVO_LICENCE_URL="${RENVIVO_LICENCE_URL:-http://127.0.0.1:5071/}"
 export RENVIVO_SMTP_PORT="${RENVIVO_SMTP_PORT:-2525}"
 export RENVIVO_BILLSHARE_URL="${RENVIVO_BILLSHARE_URL:-http://127.0.0.1:5072/}"
+export RENVIVO_UPDATE_URL="${RENVIVO_UPDATE_URL:-https://127.0.0.1:5073/download/latest-win7.json}"
+export RENVIVO_UPDATE_STUB_DIR="${RENVIVO_UPDATE_STUB_DIR:-$(mktemp -d)}"
+export RENVIVO_DATA_DIR="${RENVIVO_DATA_DIR:-$(mktemp -d)}"   # the program's own files (config, logs, cache) go here in tests
 
 dotnet build GarroTo.slnx -nologo -v q
 
@@ -20,9 +23,11 @@ start /usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$RENVIVO_SMTP_PORT"
 wait_port "$RENVIVO_SMTP_PORT"
 
 # The stand-ins under stubs/, each on the URL the tests read:
-# the vendor's licence server (always refuses) and its bill page service (stores each PDF and serves it).
-stub() { local port="${2##*:}"; port="${port%%/*}"; start dotnet "stubs/$1/bin/Debug/net10.0/$1.dll" --urls "$2"; wait_port "$port"; }
+# the vendor's licence server (always refuses), its bill page service (stores each PDF and serves it)
+# and its update server (manifest, installer, Munim questions; serving RENVIVO_UPDATE_STUB_DIR).
+stub() { local port="${2##*:}"; port="${port%%/*}"; start dotnet "stubs/$1/bin/Debug/net10.0/$1.dll" --urls "$2" "${@:3}"; wait_port "$port"; }
 stub LicenceServer "$RENVIVO_LICENCE_URL"
 stub BillShareServer "$RENVIVO_BILLSHARE_URL"
+stub UpdateServer "${RENVIVO_UPDATE_URL%%/download/*}" --root "$RENVIVO_UPDATE_STUB_DIR"
 
 dotnet test GarroTo.slnx --no-build -nologo
