@@ -8,5 +8,6 @@
 var app = WebApplication.CreateBuilder(args).Build();
 
 app.MapLicenceRoutes();
+app.MapShopRoutes();
 
 app.Run();
