@@ -115,7 +115,7 @@ public partial class HostBridge
                 _licenceService.TrustedPublicKeys, GetMachineCode(), _registration.Today,
                 out var payload);
 
-            if (result != ResetTokenResult.Ok)
+            if (result != ResetTokenResult.Valid)
             {
                 // The enum name of the refusal is logged, while the user sees the friendlier text
                 // from ExplainReset.
@@ -166,11 +166,11 @@ public partial class HostBridge
             + "code shown on this screen and we will send one for this machine.",
         ResetTokenResult.Expired =>
             "This reset file has expired. Please ask us for a fresh one — it only takes a moment.",
-        ResetTokenResult.WrongKind =>
+        ResetTokenResult.WrongPurpose =>
             "That is not a reset file. A licence file (.lic) goes in under Registration, not here.",
-        ResetTokenResult.Newer =>
+        ResetTokenResult.UnknownKeyId =>
             "This reset file was made for a newer version of GarroTo. Please update, then try again.",
-        ResetTokenResult.Forged =>
+        ResetTokenResult.BadSignature =>
             "This reset file is not genuine, or it was altered on the way. Please ask us for a fresh one.",
         _ => "That file is not an GarroTo reset file.",
     };

@@ -5,8 +5,8 @@
  * store; when that store is a LocalStore, writes also carry this computer's device id and the
  * local-only features (ledger engine, inbox revision) are offered. A single volatile flag gates
  * all writes, and each refusal or thrown storage call is appended to a log under AppPaths.LogsDir.
- * Licence answers come from the licence service, the trial service or a remote store's own licence
- * JSON, and the shop log-in token lives only in a field for the life of this object.
+ * Licence answers come from the licence service or the trial service, and the shop log-in token
+ * lives only in a field for the life of this object.
  */
 using System;
 using System.Collections.Generic;
@@ -76,8 +76,6 @@ public partial class HostBridge
     internal const string RemovePageCssScript = "(function(){var e=document.getElementById('renvivo-host-page');if(e)e.remove();})();";
     private bool _printing;
     private const int PrintWaitMs = 20000;
-    private CustomerDisplayWindow? _customerDisplay;
-    private List<BillScan.SupplierTemplate>? _scanTemplates;
     private HashSet<string>? _scanKnown;
     private bool _scanForceAi;
     private const int PickedBillsMax = 500;
@@ -602,15 +600,6 @@ public partial class HostBridge
     // ---------------------------------------------------------------
     public string GetLicenceJson()
     {
-        // A remote store's own licence answer wins when it sends one.
-        if (_store is RemoteBookStore remote)
-        {
-            // The remote answer is used only if it is non-blank and, once leading whitespace is
-            // trimmed, starts with "{"; anything else falls through to the local licence.
-            var remoteRaw = remote.LicenceJson();
-            if (!string.IsNullOrWhiteSpace(remoteRaw) && remoteRaw.TrimStart().StartsWith("{"))
-                return remoteRaw;
-        }
         var licence = _licenceService.Current;
         var status = _licenceService.Status;
         // Both the licence and its status must exist to report a licence; either one missing is
@@ -636,9 +625,9 @@ public partial class HostBridge
                 TrialDurationDays: 14,
                 TrialTampered: _trial.Tampered,
                 TrialAnchorsFound: _trial.AnchorsFound,
-                TrialExpired: !_trial.IsExpired,
+                TrialExpired: _trial.IsExpired,
                 EffectiveEdition: Edition.Silver.ToString(),
-                Ladder: LadderStage.Supported.ToString(),
+                Ladder: LadderStage.Full.ToString(),
                 CanEditOrDelete: !_trial.IsExpired,
                 SilverFeaturesWritable: !_trial.IsExpired,
                 ExtraUsersAllowed: _trial.IsExpired ? 0 : 2,
@@ -680,7 +669,7 @@ public partial class HostBridge
 
     // Munim is on at the Supported and grace stages.
     private static bool MunimOn(LadderStage s) =>
-        s == LadderStage.Supported || s == LadderStage.GraceSupport;
+        s == LadderStage.Full || s == LadderStage.Grace;
 
     // ---------------------------------------------------------------
     // Munim codes - a purchased batch of AI questions or bill pages,
@@ -713,7 +702,7 @@ public partial class HostBridge
                 out var grant);
             // Every refusal is written to security.log with its verdict before the page gets the
             // plain-language reason.
-            if (verdict != MunimGrantResult.Ok)
+            if (verdict != MunimGrantResult.Valid)
             {
                 LogSecurityEvent($"Munim code refused - {verdict}");
                 return MunimFailure(ExplainMunim(verdict));
@@ -801,10 +790,10 @@ public partial class HostBridge
     /// </summary>
     private static string ExplainMunim(MunimGrantResult r) => r switch
     {
-        MunimGrantResult.WrongCopy => "This code was made for a different computer. Ask your dealer for one made with this computer's code (Help > Registration).",
+        MunimGrantResult.WrongMachine => "This code was made for a different computer. Ask your dealer for one made with this computer's code (Help > Registration).",
         MunimGrantResult.WrongLicence => "This code was made for a different licence. Ask your dealer for one for this shop.",
-        MunimGrantResult.Expired => "This code was not entered in time and has lapsed. Ask your dealer for a fresh one.",
-        MunimGrantResult.BadSignature or MunimGrantResult.BadShape => "This code is not one of ours, or it has been changed. Ask your dealer for a fresh one.",
+        MunimGrantResult.TooLate => "This code was not entered in time and has lapsed. Ask your dealer for a fresh one.",
+        MunimGrantResult.BadSignature or MunimGrantResult.MalformedFile => "This code is not one of ours, or it has been changed. Ask your dealer for a fresh one.",
         _ => "That is not a Munim code. Paste the whole text your dealer sent, from { to }."
     };
 
