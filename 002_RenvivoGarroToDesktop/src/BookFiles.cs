@@ -155,5 +155,8 @@ namespace Renvivo.GarroTo.Desktop
 
         /// <summary>The file patterns of the scanner archives.</summary>
         public static readonly string[] ScanGlobs = StorageNames.GlobsFor(ScanStemHead + "*", new[] { ".renvivo", ".db" });
+
+        /// <summary>The file patterns of the year books.</summary>
+        public static readonly string[] YearGlobs = StorageNames.GlobsFor(YearStemHead + "*", new[] { ".renvivo", ".db" });
     }
 }

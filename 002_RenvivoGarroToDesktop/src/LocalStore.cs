@@ -39,6 +39,9 @@ namespace Renvivo.GarroTo.Desktop
         private readonly Dictionary<string, SqliteConnection> _open = new Dictionary<string, SqliteConnection>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, string> _folderOf = new Dictionary<string, string>(StringComparer.Ordinal);
         private readonly HashSet<(string, string)> _dirtyYears = new HashSet<(string, string)>();
+        private long _globalRev;
+        private string? _instancePath;
+        private bool _disposed;
 
         /// <summary>
         /// Returns upserted row values and deleted ids per entity after sequence `since`, plus the
@@ -248,11 +251,11 @@ namespace Renvivo.GarroTo.Desktop
                     // Stored values are floored, so 12.7 counts as 12 and -0.5 counts as -1.
                     if (n != null) before[field] = (long)Math.Floor(n.Value);
                 }
-                // Every entry of cut.after overwrites its field in the document; the blocks are
+                // Every entry of cut.After overwrites its field in the document; the blocks are
                 // kept for the return value.
                 var cut = AwayPolicy.CutBlocks(before, size);
-                recovery = cut.blocks;
-                foreach (var kv in cut.after)
+                recovery = cut.Blocks;
+                foreach (var kv in cut.After)
                     doc[kv.Key] = JsonValue.Create(kv.Value);
 
                 // On a failed write an empty map is returned instead of the cut blocks, because
@@ -317,7 +320,7 @@ namespace Renvivo.GarroTo.Desktop
         /// Adds delta to a numeric field of one record and returns the new value. Rows storage is
         /// used when the key has it; otherwise the record is spliced inside the JSON array.
         /// </summary>
-        public (bool ok, double newValue) AdjustNumber(string key, string recordId, string field, double delta, string writer)
+        public (bool Found, double NewValue) AdjustNumber(string key, string recordId, string field, double delta, string writer)
         {
             if (string.IsNullOrEmpty(key) || string.IsNullOrEmpty(recordId) || string.IsNullOrEmpty(field)) return (false, 0);
             lock (_gate)
@@ -364,7 +367,7 @@ namespace Renvivo.GarroTo.Desktop
         /// Applies several adjustments to one key and returns a result per change, in order. A
         /// failing change adds (false, 0) and does not stop the rest.
         /// </summary>
-        public System.Collections.Generic.List<(bool ok, double newValue)> AdjustMany(string key, System.Collections.Generic.IReadOnlyList<(string recordId, string field, double delta)> changes, string writer)
+        public System.Collections.Generic.List<(bool Found, double NewValue)> AdjustMany(string key, System.Collections.Generic.IReadOnlyList<(string recordId, string field, double delta)> changes, string writer)
         {
             var results = new System.Collections.Generic.List<(bool, double)>(changes != null ? changes.Count : 0);
             if (string.IsNullOrEmpty(key) || changes == null || changes.Count == 0) return results;
@@ -427,7 +430,7 @@ namespace Renvivo.GarroTo.Desktop
             }
         }
 
-        System.Collections.Generic.List<(bool ok, double newValue)> IBookStore.AdjustMany(string key, System.Collections.Generic.IReadOnlyList<(string recordId, string field, double delta)> changes)
+        System.Collections.Generic.List<(bool Found, double NewValue)> IBookStore.AdjustMany(string key, System.Collections.Generic.IReadOnlyList<(string recordId, string field, double delta)> changes)
             => AdjustMany(key, changes, null);
 
         /// <summary>
@@ -448,7 +451,7 @@ namespace Renvivo.GarroTo.Desktop
             return newValue;
         }
 
-        (bool ok, double newValue) IBookStore.AdjustNumber(string key, string recordId, string field, double delta)
+        (bool Found, double NewValue) IBookStore.AdjustNumber(string key, string recordId, string field, double delta)
             => AdjustNumber(key, recordId, field, delta, null);
 
         /// <summary>
@@ -480,7 +483,7 @@ namespace Renvivo.GarroTo.Desktop
         /// <summary>
         /// Null ids are looked up as ""; a book never written gives (0, "").
         /// </summary>
-        public (long rev, string writer) BooksRevision(string companyId, string year)
+        public (long Revision, string Stamp) BooksRevision(string companyId, string year)
             { lock (_gate) return _bookRevs.TryGetValue((companyId ?? "", year ?? ""), out var t) ? t : (0, ""); }
         public long InboxRevision(string companyId, string year)
             { lock (_gate) return _inboxRevs.TryGetValue((companyId ?? "", year ?? ""), out var t) ? t : 0; }
@@ -583,6 +586,597 @@ namespace Renvivo.GarroTo.Desktop
                 // Runs after the folder map is loaded, with LogSecurityNote as its callback.
                 BookCrypto.EncryptStrayBackups(DataFolder, LogSecurityNote);
             }
+        }
+
+        /// <summary>SQLCipher is the engine under every connection, so it is loaded before the first one.</summary>
+        static LocalStore() => SqlCipher.Load();
+
+        /// <summary>What UpsertUnique answers.</summary>
+        public enum ClaimResult { Ok, Taken, Failed }
+
+        /// <summary>A lease on (key, id) as it stands: Result "ok" (held; after a take, by the taker), "free",
+        /// "held" (another owner's live lease), "moved" (not at the generation expected) or "failed".</summary>
+        public sealed record FenceState(string Result, string Owner, string Session, long Gen);
+
+        /// <summary>One write of a batch: "set" (Key, Value), "upsert" (Key, Id, Value: a record) or "remove" (Key, Id).</summary>
+        public sealed record BatchOp(string Op, string Key, string? Id, string? Value);
+
+        /// <summary>A batch's answer: "ok", "fenced" (the fence is not held at that generation by that owner) or
+        /// "failed" with the index of the op that failed (-1 when no op did).</summary>
+        public sealed record BatchResult(string Result, int Index);
+
+        /// <summary>The kv value of a key whose records are kept one per rec row; never valid JSON.</summary>
+        private const string RowsSentinel = "@rows";
+        /// <summary>The uniqueField that claims a purchase's identity (supplier and the supplier's bill number).</summary>
+        internal const string PurchaseIdentityField = "purchaseIdentity";
+        /// <summary>The kv key holding a book file's epoch.</summary>
+        private const string EpochKey = "sys:epoch";
+        /// <summary>How many change-log rows a book file keeps; a cursor older than them gets a reset.</summary>
+        private const int ChgKeep = 10000;
+
+        /// <summary>Supplier bills entered twice that the last opened book file already held.</summary>
+        internal int LegacyPurchaseDuplicates { get; private set; }
+
+        public string? Get(string key)
+        {
+            if (string.IsNullOrEmpty(key)) return null;
+            lock (_gate)
+            {
+                Net6Compat.ThrowIfDisposed(_disposed, this);
+                var path = FileForUnlocked(key);
+                // A read never creates a book file.
+                return File.Exists(path) || _open.ContainsKey(path) ? ReadRawUnlocked(path, key) : null;
+            }
+        }
+
+        /// <summary>
+        /// Set, Upsert and Remove are one-op batches with no fence: true when written or when there was
+        /// nothing to change (a record already so, a record already gone), false on bad input or a failed write.
+        /// </summary>
+        public bool Set(string key, string json, string? writer)
+            => !string.IsNullOrEmpty(key) && json != null && WriteOne(new BatchOp("set", key, null, json), writer);
+        public bool Upsert(string key, string recordId, string recordJson, string? writer)
+            => !string.IsNullOrEmpty(key) && !string.IsNullOrEmpty(recordId) && recordJson != null
+               && WriteOne(new BatchOp("upsert", key, recordId, recordJson), writer);
+        public bool Remove(string key, string recordId, string? writer)
+            => !string.IsNullOrEmpty(key) && !string.IsNullOrEmpty(recordId) && WriteOne(new BatchOp("remove", key, recordId, null), writer);
+        public bool Set(string key, string json) => Set(key, json, null);
+        public bool Upsert(string key, string recordId, string recordJson) => Upsert(key, recordId, recordJson, null);
+        public bool Remove(string key, string recordId) => Remove(key, recordId, null);
+
+        private bool WriteOne(BatchOp op, string? writer)
+        {
+            lock (_gate)
+            {
+                Net6Compat.ThrowIfDisposed(_disposed, this);
+                return RunOpsUnlocked(new[] { op }, writer).Result == "ok";
+            }
+        }
+
+        /// <summary>
+        /// Merges counters into the key's JSON object: a number only ever moves up, and a document number
+        /// ("INV-0042") is taken unless it would step the stored one backwards. False on bad input or a
+        /// failed write.
+        /// </summary>
+        public bool MergeCounters(string key, string countersJson, string? writer)
+        {
+            if (string.IsNullOrEmpty(key) || countersJson == null) return false;
+            JsonObject incoming;
+            try { if (JsonNode.Parse(countersJson) is not JsonObject o) return false; incoming = o; }
+            catch (JsonException) { return false; }
+            lock (_gate)
+            {
+                Net6Compat.ThrowIfDisposed(_disposed, this);
+                var path = FileForUnlocked(key);
+                var text = ReadRawUnlocked(path, key);
+                JsonObject doc;
+                try { doc = string.IsNullOrWhiteSpace(text) ? new JsonObject() : JsonNode.Parse(text) as JsonObject ?? new JsonObject(); }
+                catch (JsonException) { return false; }
+                bool changed = false;
+                foreach (var (name, node) in incoming)
+                {
+                    doc.TryGetPropertyValue(name, out var stored);
+                    if (AsNumber(node) is double n) { if (AsNumber(stored) is double s && s >= n) continue; }
+                    else if (node is JsonValue v && v.TryGetValue<string>(out var docNo))
+                    {
+                        var was = AsText(stored);
+                        if (was == docNo || BackwardsDocNo(was, docNo)) continue;
+                    }
+                    else continue;
+                    doc[name] = node!.DeepClone();
+                    changed = true;
+                }
+                if (!changed) return true;
+                if (!PutRawUnlocked(path, key, doc.ToJsonString(), DateTime.UtcNow.ToString("O"))) return false;
+                NoteChange(key); NoteRevision(key, writer);
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// Takes the lease on (key, id) for owner+session when it is free, already theirs, or stale (untouched
+        /// for staleMs), and only at generation expectGen; each take moves the generation on by one.
+        /// </summary>
+        public FenceState FenceTake(string key, string id, string owner, string session, long expectGen, long staleMs)
+        {
+            if (string.IsNullOrEmpty(key) || string.IsNullOrEmpty(id) || string.IsNullOrEmpty(owner)) return new FenceState("failed", "", "", 0);
+            session ??= "";
+            lock (_gate)
+            {
+                Net6Compat.ThrowIfDisposed(_disposed, this);
+                var c = Conn(FileForUnlocked(key));
+                var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                var (cur, at) = FenceRowUnlocked(c, key, id);
+                bool mine = cur.Owner == owner && cur.Session == session;
+                if (cur.Gen > 0 && !mine && now - at < staleMs) return cur with { Result = "held" };
+                if (cur.Gen != expectGen) return cur with { Result = "moved" };
+                using var q = Cmd(c, null, "INSERT OR REPLACE INTO fence(key, id, owner, session, gen, at) VALUES ($a, $b, $c, $d, $e, $f);",
+                    key, id, owner, session, cur.Gen + 1, now);
+                q.ExecuteNonQuery();
+                return new FenceState("ok", owner, session, cur.Gen + 1);
+            }
+        }
+
+        public FenceState FenceRead(string key, string id)
+        {
+            if (string.IsNullOrEmpty(key) || string.IsNullOrEmpty(id)) return new FenceState("failed", "", "", 0);
+            lock (_gate)
+            {
+                Net6Compat.ThrowIfDisposed(_disposed, this);
+                return FenceRowUnlocked(Conn(FileForUnlocked(key)), key, id).state;
+            }
+        }
+
+        private static (FenceState state, long at) FenceRowUnlocked(SqliteConnection c, string key, string id)
+        {
+            using var q = Cmd(c, null, "SELECT owner, session, gen, at FROM fence WHERE key = $a AND id = $b;", key, id);
+            using var r = q.ExecuteReader();
+            return r.Read()
+                ? (new FenceState("ok", r.GetString(0), r.GetString(1), r.GetInt64(2)), r.GetInt64(3))
+                : (new FenceState("free", "", "", 0), 0);
+        }
+
+        /// <summary>
+        /// Applies the ops only while (fenceKey, fenceId) is held at generation gen by owner, all or none.
+        /// </summary>
+        public BatchResult FencedBatch(string fenceKey, string fenceId, long gen, string owner, IReadOnlyList<BatchOp> ops, string? writer)
+        {
+            if (string.IsNullOrEmpty(fenceKey) || string.IsNullOrEmpty(fenceId) || ops == null) return new BatchResult("failed", -1);
+            lock (_gate)
+            {
+                Net6Compat.ThrowIfDisposed(_disposed, this);
+                var (fence, _) = FenceRowUnlocked(Conn(FileForUnlocked(fenceKey)), fenceKey, fenceId);
+                if (fence.Gen == 0 || fence.Gen != gen || fence.Owner != owner) return new BatchResult("fenced", -1);
+                return RunOpsUnlocked(ops, writer);
+            }
+        }
+
+        public BatchResult FencedBatch(string fenceKey, string fenceId, long gen, string owner, IReadOnlyList<BatchOp> ops)
+            => FencedBatch(fenceKey, fenceId, gen, owner, ops, null);
+
+        /// <summary>
+        /// Applies the ops in one transaction per book file, committed only when every op went through;
+        /// otherwise all are rolled back and the index of the failing op is given.
+        /// </summary>
+        private BatchResult RunOpsUnlocked(IReadOnlyList<BatchOp> ops, string? writer)
+        {
+            // Files, folders and row storage are settled before any transaction opens.
+            var paths = new string[ops.Count];
+            for (int i = 0; i < ops.Count; i++)
+            {
+                paths[i] = FileForUnlocked(ops[i].Key);
+                var c = Conn(paths[i]);
+                if (ops[i].Op == "upsert" || (ops[i].Op == "remove" && KvValueUnlocked(c, ops[i].Key) != null))
+                    EnsureRowsUnlocked(c, ops[i].Key);
+            }
+            var txs = new Dictionary<string, SqliteTransaction>(StringComparer.OrdinalIgnoreCase);
+            var changed = new List<string>();
+            int at = 0;
+            try
+            {
+                var ts = DateTime.UtcNow.ToString("O");
+                for (; at < ops.Count; at++)
+                {
+                    if (!txs.TryGetValue(paths[at], out var tx)) txs[paths[at]] = tx = Conn(paths[at]).BeginTransaction();
+                    var done = ApplyOpUnlocked(ops[at], paths[at], tx, ts);
+                    if (done == null) return new BatchResult("failed", at);
+                    if (done == true) changed.Add(ops[at].Key);
+                }
+                foreach (var tx in txs.Values) tx.Commit();
+            }
+            catch (SqliteException) { return new BatchResult("failed", Math.Min(at, ops.Count - 1)); }
+            finally { foreach (var tx in txs.Values) tx.Dispose(); }
+            foreach (var k in changed.Distinct()) { NoteChange(k); NoteRevision(k, writer); }
+            return new BatchResult("ok", -1);
+        }
+
+        /// <summary>One op inside its file's transaction: true when written, false when there was nothing to
+        /// change, null when it cannot be applied.</summary>
+        private bool? ApplyOpUnlocked(BatchOp op, string path, SqliteTransaction tx, string ts)
+        {
+            if (op.Op == "set") return PutRawUnlocked(path, op.Key, op.Value!, ts, tx) ? true : null;
+            var c = Conn(path);
+            JsonObject? rec = null;
+            if (op.Op == "upsert")
+            {
+                try { rec = JsonNode.Parse(op.Value!) as JsonObject; } catch (JsonException) { }
+                if (rec == null) return null;
+            }
+            if (string.Equals(KvValueUnlocked(c, op.Key), RowsSentinel, StringComparison.Ordinal))
+            {
+                if (rec != null)
+                {
+                    if (string.Equals(RowValueUnlocked(c, op.Key, op.Id!), rec.ToJsonString(), StringComparison.Ordinal)) return false;
+                    PutRowUnlocked(c, op.Key, op.Id!, rec, true, ts, tx);
+                    return true;
+                }
+                using var del = Cmd(c, tx, "DELETE FROM rec WHERE key = $a AND id = $b;", op.Key, op.Id);
+                if (del.ExecuteNonQuery() == 0) return false;
+                LogChangeUnlocked(c, tx, op.Key, op.Id!);
+                TouchUnlocked(c, tx, op.Key, ts);
+                return true;
+            }
+            // A key kept as one JSON array: the record is spliced in or out of its text.
+            var text = ReadRawUnlocked(path, op.Key);
+            if (rec == null && string.IsNullOrWhiteSpace(text)) return false;
+            var src = System.Text.Encoding.UTF8.GetBytes(text ?? "[]");
+            var slots = JsonArraySplice.Scan(src);
+            if (slots == null) return null;
+            int i = JsonArraySplice.IndexOf(slots, op.Id!);
+            var raw = rec == null ? null : System.Text.Encoding.UTF8.GetBytes(rec.ToJsonString());
+            if (raw == null ? i < 0 : i >= 0 && JsonArraySplice.Raw(src, slots[i]).SequenceEqual(raw)) return false;
+            return PutRawUnlocked(path, op.Key, JsonArraySplice.Build(src, slots, i, raw), ts, tx) ? true : null;
+        }
+
+        /// <summary>Every key in the books (the instance file and each company's books), the store's own left out.</summary>
+        public List<string> Keys()
+        {
+            lock (_gate)
+            {
+                Net6Compat.ThrowIfDisposed(_disposed, this);
+                var keys = new List<string>();
+                var paths = new List<string> { DatabasePath };
+                foreach (var dir in _folderOf.Values.Where(Directory.Exists))
+                {
+                    if (File.Exists(BookFiles.CompanyPath(dir))) paths.Add(BookFiles.CompanyPath(dir));
+                    paths.AddRange(StorageNames.Files(dir, BookFiles.YearGlobs.Concat(BookFiles.ScanGlobs)).Select(f => f.FullName));
+                }
+                foreach (var path in paths)
+                {
+                    using var q = Cmd(Conn(path), null, "SELECT key FROM kv ORDER BY key;");
+                    using var r = q.ExecuteReader();
+                    while (r.Read())
+                        if (!IsMachineryKey(r.GetString(0))) keys.Add(r.GetString(0));
+                }
+                return keys;
+            }
+        }
+
+        public bool IsEmpty() => Keys().Count == 0;
+
+        // ---------------------------------------------------------------
+        // The ledger engine: a PLAIN STAND-IN. The real engine (ledger figures derived from the books and
+        // kept beside them) is not part of this source. This one never builds, so it answers as HostBridge
+        // does when there is no engine: a rebuild is refused, the stamp is "" (which sends the page to the
+        // server's figures), a query gives an empty list, and a drop has nothing to clear.
+        // ---------------------------------------------------------------
+        public string AccRebuild(string companyId, string year, string payloadJson) => "{\"ok\":false,\"error\":\"no ledger engine\"}";
+        public string AccStamp(string companyId, string year) => "";
+        public string AccQuery(string companyId, string year, string queryName, string asAt, string ledgerId) => "[]";
+        public string AccDrop(string companyId, string year) => "{\"ok\":true}";
+
+        /// <summary>The page's view of a lease: {"result":...,"owner":...,"session":...,"gen":n}.</summary>
+        public static object FenceWire(FenceState s) => new { result = s.Result, owner = s.Owner, session = s.Session, gen = s.Gen };
+
+        /// <summary>The page's view of a batch: {"result":...,"index":n}.</summary>
+        public static object BatchWire(BatchResult r) => new { result = r.Result, index = r.Index };
+
+        /// <summary>
+        /// The page's ops, [{"op":"set","key":..,"value":..}, {"op":"upsert","key":..,"id":..,"value":{..}},
+        /// {"op":"remove","key":..,"id":..}], or null when any op is not one of these.
+        /// </summary>
+        public static IReadOnlyList<BatchOp>? OpsFromJson(JsonElement root)
+        {
+            if (root.ValueKind != JsonValueKind.Array) return null;
+            var ops = new List<BatchOp>();
+            foreach (var el in root.EnumerateArray())
+            {
+                if (el.ValueKind != JsonValueKind.Object) return null;
+                string? op = Str(el, "op"), key = Str(el, "key"), id = Str(el, "id");
+                el.TryGetProperty("value", out var value);
+                bool usable = !string.IsNullOrEmpty(key) && op switch
+                {
+                    "set" => value.ValueKind != JsonValueKind.Undefined,
+                    "upsert" => !string.IsNullOrEmpty(id) && value.ValueKind == JsonValueKind.Object,
+                    "remove" => !string.IsNullOrEmpty(id),
+                    _ => false,
+                };
+                if (!usable) return null;
+                ops.Add(new BatchOp(op!, key!, id, value.ValueKind == JsonValueKind.Undefined ? null : value.GetRawText()));
+            }
+            return ops;
+        }
+
+        private static string? Str(JsonElement el, string name)
+            => el.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+
+        public void Dispose()
+        {
+            lock (_gate)
+            {
+                if (_disposed) return;
+                _disposed = true;
+                foreach (var cn in _open.Values) { SqliteConnection.ClearPool(cn); cn.Dispose(); }
+                _open.Clear();
+            }
+        }
+
+        // ---------------------------------------------------------------
+        // Where a key lives.
+        // ---------------------------------------------------------------
+
+        /// <summary>
+        /// The book file a key lives in: a company-and-year key in that year's book (a scan key in the year's
+        /// scanner archive), a company-only key in the company's book, any other key in the instance file.
+        /// A company met for the first time gets the next numbered folder, kept in the instance file's map.
+        /// </summary>
+        private string FileForUnlocked(string key)
+        {
+            var company = BookFiles.CompanyIdOf(key);
+            if (company == null) return DatabasePath;
+            if (!_folderOf.TryGetValue(company, out var folder))
+            {
+                var taken = Directory.GetDirectories(DataFolder).Concat(_folderOf.Values).Select(d => Path.GetFileName(d));
+                var name = BookFiles.FolderName(BookFiles.NextSequence(taken));
+                folder = _folderOf[company] = Path.Combine(DataFolder, name);
+                PutRawUnlocked(DatabasePath, BookFiles.FolderMapPrefix + company, name, DateTime.UtcNow.ToString("O"));
+                Directory.CreateDirectory(folder);
+                BookFiles.WriteMarker(folder, company, "");
+                NameFoldersFromMetaUnlocked();
+            }
+            var year = BookFiles.YearOf(key);
+            if (year == null) return BookFiles.CompanyPath(folder);
+            return BookFiles.IsScanKey(key) ? BookFiles.ScanPath(folder, year) : BookFiles.YearPath(folder, year);
+        }
+
+        private static string CompanyYearKey(string companyId, string year, string entity)
+            => BookFiles.CompanyKeyHead + companyId + BookFiles.YearMid + year + ":" + entity;
+
+        private static (string c, string y)? CompanyYearOf(string key)
+            => BookFiles.CompanyIdOf(key) is { } c && BookFiles.YearOf(key) is { } y ? (c, y) : null;
+
+        /// <summary>The store's own keys (the folder map, the epoch): never a book change, never listed.</summary>
+        private static bool IsMachineryKey(string key)
+            => key.StartsWith(BookFiles.FolderMapPrefix, StringComparison.Ordinal) || key == EpochKey;
+
+        /// <summary>A company-year table (its records have ids) may be kept as rows.</summary>
+        private static bool IsRowsCandidateKey(string key) => BookFiles.TableOf(key) != null;
+
+        /// <summary>
+        /// Indexes the company folders: the instance file's map first, then any folder on disk whose marker
+        /// names a company the map lacks (that link is written back to the map).
+        /// </summary>
+        private void LoadFolderMapUnlocked()
+        {
+            _folderOf.Clear();
+            using (var q = Cmd(Conn(DatabasePath), null, "SELECT key, value FROM kv WHERE substr(key, 1, length($a)) = $a;", BookFiles.FolderMapPrefix))
+            using (var r = q.ExecuteReader())
+                while (r.Read()) _folderOf[r.GetString(0)[BookFiles.FolderMapPrefix.Length..]] = Path.Combine(DataFolder, r.GetString(1));
+            foreach (var dir in Directory.GetDirectories(DataFolder))
+            {
+                if (BookFiles.ReadMarkerId(dir) is not { Length: > 0 } id || _folderOf.ContainsKey(id)) continue;
+                _folderOf[id] = dir;
+                PutRawUnlocked(DatabasePath, BookFiles.FolderMapPrefix + id, Path.GetFileName(dir), DateTime.UtcNow.ToString("O"));
+            }
+        }
+
+        /// <summary>Writes each company's name from "meta" (companies[].id/name) into its folder's marker.</summary>
+        private void NameFoldersFromMetaUnlocked()
+        {
+            JsonArray? companies;
+            // meta is the page's; one that is not JSON, or not an object, names nothing.
+            try { companies = JsonNode.Parse(KvValueUnlocked(Conn(DatabasePath), "meta") ?? "{}")?["companies"] as JsonArray; }
+            catch (Exception ex) when (ex is JsonException or InvalidOperationException) { return; }
+            foreach (var co in companies ?? new JsonArray())
+            {
+                if (co is not JsonObject o || AsText(o["id"]) is not { Length: > 0 } id
+                    || !_folderOf.TryGetValue(id, out var dir) || !Directory.Exists(dir)) continue;
+                var name = AsText(o["name"]) ?? "";
+                if (BookFiles.ReadMarkerName(dir) != name) BookFiles.WriteMarker(dir, id, name);
+            }
+        }
+
+        /// <summary>Notes the company-year a write touched, and renames the folder markers when "meta" changes.</summary>
+        private void NoteChange(string key)
+        {
+            if (CompanyYearOf(key) is { } cy) _dirtyYears.Add(cy);
+            if (key == "meta") NameFoldersFromMetaUnlocked();
+        }
+
+        // ---------------------------------------------------------------
+        // Tables: kv (one value per key), rec (one row per record of a key kept as rows, in insertion
+        // order), chg (the change log ChangesSince reads), fence (the leases).
+        // ---------------------------------------------------------------
+
+        private void CreateRowsSchema(SqliteConnection cn)
+        {
+            Exec(cn, "CREATE TABLE IF NOT EXISTS rec(key TEXT NOT NULL, id TEXT NOT NULL, value TEXT NOT NULL, num TEXT, PRIMARY KEY(key, id));");
+            Exec(cn, "CREATE INDEX IF NOT EXISTS rec_num ON rec(key, num);");
+            Exec(cn, "CREATE TABLE IF NOT EXISTS chg(seq INTEGER PRIMARY KEY AUTOINCREMENT, key TEXT NOT NULL, id TEXT NOT NULL);");
+            Exec(cn, "CREATE INDEX IF NOT EXISTS chg_key ON chg(key, seq);");
+            Exec(cn, "CREATE TABLE IF NOT EXISTS fence(key TEXT NOT NULL, id TEXT NOT NULL, owner TEXT NOT NULL, session TEXT NOT NULL, gen INTEGER NOT NULL, at INTEGER NOT NULL, PRIMARY KEY(key, id));");
+            using var q = Cmd(cn, null, "SELECT COUNT(*) FROM (SELECT 1 FROM rec WHERE num IS NOT NULL GROUP BY key, num HAVING COUNT(*) > 1);");
+            LegacyPurchaseDuplicates = Convert.ToInt32(q.ExecuteScalar());
+        }
+
+        /// <summary>A command with $a, $b, ... bound to args in order; it joins the connection's open transaction, if any.</summary>
+        private static SqliteCommand Cmd(SqliteConnection c, SqliteTransaction? tx, string sql, params object?[] args)
+        {
+            var q = c.CreateCommand();
+            q.Transaction = tx ?? q.Transaction;
+            q.CommandText = sql;
+            for (int i = 0; i < args.Length; i++) q.Parameters.AddWithValue("$" + (char)('a' + i), args[i] ?? DBNull.Value);
+            return q;
+        }
+
+        private static string? KvValueUnlocked(SqliteConnection c, string key)
+        {
+            using var q = Cmd(c, null, "SELECT value FROM kv WHERE key = $a;", key);
+            return q.ExecuteScalar() as string;
+        }
+
+        private static string? RowValueUnlocked(SqliteConnection c, string key, string id)
+        {
+            using var q = Cmd(c, null, "SELECT value FROM rec WHERE key = $a AND id = $b;", key, id);
+            return q.ExecuteScalar() as string;
+        }
+
+        private static long ChgScalar(SqliteConnection c, string sql)
+        {
+            using var q = Cmd(c, null, sql);
+            return Convert.ToInt64(q.ExecuteScalar());
+        }
+
+        /// <summary>The file's epoch, made the first time it is asked for.</summary>
+        private static string EpochUnlocked(SqliteConnection c)
+        {
+            if (KvValueUnlocked(c, EpochKey) is { } ep) return ep;
+            ep = Guid.NewGuid().ToString("N");
+            using var q = Cmd(c, null, "INSERT INTO kv(key, value, updated_at) VALUES ($a, $b, $c);", EpochKey, ep, DateTime.UtcNow.ToString("O"));
+            q.ExecuteNonQuery();
+            return ep;
+        }
+
+        /// <summary>Logs one change (an empty id: the key's whole value) and lets go of the rows past ChgKeep.</summary>
+        private static void LogChangeUnlocked(SqliteConnection c, SqliteTransaction tx, string key, string id)
+        {
+            using (var q = Cmd(c, tx, "INSERT INTO chg(key, id) VALUES ($a, $b);", key, id)) q.ExecuteNonQuery();
+            using (var q = Cmd(c, tx, "DELETE FROM chg WHERE seq <= last_insert_rowid() - $a;", ChgKeep)) q.ExecuteNonQuery();
+        }
+
+        private static void TouchUnlocked(SqliteConnection c, SqliteTransaction tx, string key, string ts)
+        {
+            using var q = Cmd(c, tx, "UPDATE kv SET updated_at = $b WHERE key = $a;", key, ts);
+            q.ExecuteNonQuery();
+        }
+
+        /// <summary>A key kept as rows, as the JSON array it stands for.</summary>
+        private static string AssembleRows(SqliteConnection c, string key, string schema)
+        {
+            var parts = new List<string>();
+            using var q = Cmd(c, null, "SELECT value FROM \"" + schema.Replace("\"", "\"\"") + "\".rec WHERE key = $a ORDER BY rowid;", key);
+            using var r = q.ExecuteReader();
+            while (r.Read()) parts.Add(r.GetString(0));
+            return "[" + string.Join(",", parts) + "]";
+        }
+
+        /// <summary>
+        /// Writes a key's whole value as text (a key kept as rows stops being rows) and logs it with an empty
+        /// id, which sends a sync reader to fetch the key whole. False when the write fails.
+        /// </summary>
+        private bool PutRawUnlocked(string path, string key, string text, string ts, SqliteTransaction? outer = null)
+        {
+            try
+            {
+                var c = Conn(path);
+                using var own = outer == null ? c.BeginTransaction() : null;
+                var tx = outer ?? own!;
+                using (var q = Cmd(c, tx, "DELETE FROM rec WHERE key = $a;", key)) q.ExecuteNonQuery();
+                using (var q = Cmd(c, tx, "INSERT OR REPLACE INTO kv(key, value, updated_at) VALUES ($a, $b, $c);", key, text, ts)) q.ExecuteNonQuery();
+                LogChangeUnlocked(c, tx, key, "");
+                own?.Commit();
+                return true;
+            }
+            catch (SqliteException) { return false; }
+        }
+
+        /// <summary>Writes one record's row in place (a new one goes last); logged writes also log it and touch the key.</summary>
+        private static void PutRowUnlocked(SqliteConnection c, string key, string id, JsonObject row, bool logged, string ts, SqliteTransaction? outer = null)
+        {
+            using var own = outer == null ? c.BeginTransaction() : null;
+            var tx = outer ?? own!;
+            string value = row.ToJsonString();
+            object? num = NumOf(key, row);
+            using (var q = Cmd(c, tx, "UPDATE rec SET value = $c, num = $d WHERE key = $a AND id = $b;", key, id, value, num))
+                if (q.ExecuteNonQuery() == 0)
+                    using (var ins = Cmd(c, tx, "INSERT INTO rec(key, id, value, num) VALUES ($a, $b, $c, $d);", key, id, value, num)) ins.ExecuteNonQuery();
+            if (logged) { LogChangeUnlocked(c, tx, key, id); TouchUnlocked(c, tx, key, ts); }
+            own?.Commit();
+        }
+
+        /// <summary>
+        /// True when the key is kept as rows, moving a candidate key's stored array (or no value) into rows
+        /// first; false for any other key, or an array whose elements are not records with distinct ids.
+        /// </summary>
+        private bool EnsureRowsUnlocked(SqliteConnection c, string key)
+        {
+            if (!IsRowsCandidateKey(key)) return false;
+            var v = KvValueUnlocked(c, key);
+            if (string.Equals(v, RowsSentinel, StringComparison.Ordinal)) return true;
+            var rows = new List<(string id, JsonObject row)>();
+            if (v != null)
+            {
+                JsonArray? arr;
+                try { arr = JsonNode.Parse(v) as JsonArray; } catch (JsonException) { return false; }
+                if (arr == null) return false;
+                foreach (var n in arr)
+                {
+                    if (n is not JsonObject o || AsText(o["id"]) is not { Length: > 0 } id || rows.Any(x => x.id == id)) return false;
+                    rows.Add((id, o));
+                }
+            }
+            var ts = DateTime.UtcNow.ToString("O");
+            using var tx = c.BeginTransaction();
+            using (var q = Cmd(c, tx, "INSERT OR REPLACE INTO kv(key, value, updated_at) VALUES ($a, $b, $c);", key, RowsSentinel, ts)) q.ExecuteNonQuery();
+            foreach (var (id, row) in rows) PutRowUnlocked(c, key, id, row, false, ts, tx);
+            tx.Commit();
+            return true;
+        }
+
+        /// <summary>UpsertUnique for a key kept as rows: the same rules as its array path.</summary>
+        private ClaimResult UpsertUniqueRowsUnlocked(SqliteConnection c, string key, string recordId, JsonObject rec, string claim, string uniqueField, string? writer)
+        {
+            var cur = RowValueUnlocked(c, key, recordId);
+            bool purchaseKey = string.Equals(uniqueField, PurchaseIdentityField, StringComparison.Ordinal);
+            // A purchase re-saved under the identity it already holds makes no claim.
+            if (purchaseKey && cur != null && string.Equals(NumOfText(key, cur) ?? "", claim, StringComparison.Ordinal)) claim = "";
+            if (claim.Length != 0)
+            {
+                using var q = purchaseKey
+                    ? Cmd(c, null, "SELECT value FROM rec WHERE key = $a AND id <> $b AND num = $c;", key, recordId, claim)
+                    : Cmd(c, null, "SELECT value FROM rec WHERE key = $a AND id <> $b;", key, recordId);
+                using var r = q.ExecuteReader();
+                while (r.Read())
+                    if (JsonNode.Parse(r.GetString(0)) is JsonObject other && ClaimValueOf(key, other, uniqueField) == claim) return ClaimResult.Taken;
+            }
+            if (string.Equals(cur, rec.ToJsonString(), StringComparison.Ordinal)) return ClaimResult.Ok;
+            try { PutRowUnlocked(c, key, recordId, rec, true, DateTime.UtcNow.ToString("O")); }
+            catch (SqliteException) { return ClaimResult.Failed; }
+            NoteChange(key); NoteRevision(key, writer);
+            return ClaimResult.Ok;
+        }
+
+        /// <summary>The value a record claims: its purchase identity, or its uniqueField normalised.</summary>
+        private static string ClaimValueOf(string key, JsonObject rec, string uniqueField)
+            => string.Equals(uniqueField, PurchaseIdentityField, StringComparison.Ordinal)
+                ? NumOf(key, rec) ?? ""
+                : Norm(AsText(rec[uniqueField]));
+
+        /// <summary>
+        /// What rec.num holds: for a purchases record, its identity, the supplier (partyId) and the supplier's
+        /// bill number (billNo) normalised, e.g. "p1|inv-7"; null for other books or when either is missing.
+        /// </summary>
+        private static string? NumOf(string key, JsonObject row)
+        {
+            if (!string.Equals(BookFiles.TableOf(key), "purchases", StringComparison.Ordinal)) return null;
+            string party = Norm(AsText(row["partyId"])), bill = Norm(AsText(row["billNo"]));
+            return party.Length == 0 || bill.Length == 0 ? null : party + "|" + bill;
+        }
+
+        private static string? NumOfText(string key, string recordText)
+        {
+            try { return JsonNode.Parse(recordText) is JsonObject o ? NumOf(key, o) : null; }
+            catch (JsonException) { return null; }
         }
     }
 }
