@@ -45,7 +45,7 @@ public sealed class MainWindow : Window, LicenceImport.IHost
         var licences = new LicenceService(appDataDir,
             new HttpClient { BaseAddress = new Uri(LicenceApiBaseUrl), Timeout = TimeSpan.FromSeconds(60) });
         await licences.LoadAsync();
-        _store = new LocalStore(Path.Combine(appDataDir, "books"));
+        _store = new LocalStore(appDataDir);
         _bridge = new HostBridge(this, appDataDir, licences, new TrialService(AppPaths.ConfigDir, secondDir),
             _store, new RegistrationService(AppPaths.ConfigDir, secondDir));
         if (EntitlementGate.Evaluate(BuildInfo.BuildDate, licences.Current).Verdict == EntitlementVerdict.BuildTooNew)

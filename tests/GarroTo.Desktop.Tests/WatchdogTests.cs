@@ -82,4 +82,22 @@ public class WatchdogTests
         Watchdog.MarkStopped(config, stopped: false);
         Assert.True(Watchdog.ShouldStart(anotherRunning: false, Watchdog.IsStopped(config), keepRunning: true));
     }
+
+    [Fact]
+    public void Program_opens_on_the_watch_only_when_not_running_and_not_stopped_and_holds_while_an_update_installs()
+    {
+        using var config = new TempDir();
+        var now = DateTimeOffset.UtcNow;
+        string[] watch = [Program.BackgroundFlag, Watchdog.Flag];
+        Assert.True(Program.ShouldOpen(watch, anotherRunning: false, config.Path, now, installerRunning: false));
+        Assert.False(Program.ShouldOpen(watch, anotherRunning: true, config.Path, now, installerRunning: false));
+        Assert.True(Program.ShouldOpen([], anotherRunning: true, config.Path, now, installerRunning: false));
+        Watchdog.MarkStopped(config.Path, stopped: true);
+        Assert.False(Program.ShouldOpen(watch, anotherRunning: false, config.Path, now, installerRunning: false));
+
+        File.WriteAllText(config.Sub("update-rollback.json"), $"{{\"appliedAt\":\"{now.AddMinutes(-1):O}\"}}");
+        Assert.False(Program.ShouldOpen([], anotherRunning: false, config.Path, now, installerRunning: true));
+        Assert.True(Program.ShouldOpen([UpdateGate.AfterUpdateFlag], anotherRunning: false, config.Path, now, installerRunning: true));
+        Assert.True(Program.ShouldOpen([], anotherRunning: false, config.Path, now, installerRunning: false));
+    }
 }
