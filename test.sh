@@ -30,4 +30,10 @@ stub LicenceServer "$RENVIVO_LICENCE_URL"
 stub BillShareServer "$RENVIVO_BILLSHARE_URL"
 stub UpdateServer "${RENVIVO_UPDATE_URL%%/download/*}" --root "$RENVIVO_UPDATE_STUB_DIR"
 
-dotnet test GarroTo.slnx --no-build -nologo
+# The runs' counts, added up into one closing line.
+out=$(mktemp)
+status=0
+dotnet test GarroTo.slnx --no-build -nologo | tee "$out" || status=$?
+grep -oE 'Failed: +[0-9]+, Passed: +[0-9]+' "$out" | awk '{f += $2; p += $4} END {print "tests: " p+0 " passed, " f+0 " failed"}'
+rm -f "$out"
+exit "$status"
