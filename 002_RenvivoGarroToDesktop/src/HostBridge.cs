@@ -971,7 +971,7 @@ public partial class HostBridge
             new { ok, message = msg, kind, company }, LicenceJsonOptions);
     }
 
-    private static HttpClient LicenceApi()
+    internal static HttpClient LicenceApi()
     {
         // Every licence server call shares this base address and a 60-second timeout.
         return new HttpClient

@@ -42,8 +42,7 @@ public sealed class MainWindow : Window, LicenceImport.IHost
     {
         string appDataDir = AppPaths.Root;
         var secondDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GarroTo");
-        var licences = new LicenceService(appDataDir,
-            new HttpClient { BaseAddress = new Uri(LicenceApiBaseUrl), Timeout = TimeSpan.FromSeconds(60) });
+        var licences = new LicenceService(appDataDir, HostBridge.LicenceApi());
         await licences.LoadAsync();
         _store = new LocalStore(appDataDir);
         _bridge = new HostBridge(this, appDataDir, licences, new TrialService(AppPaths.ConfigDir, secondDir),
