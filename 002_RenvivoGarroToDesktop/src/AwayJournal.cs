@@ -149,8 +149,16 @@ public sealed class AwayJournal
 
             try
             {
-                using var stream = new FileStream(_path, FileMode.Append, FileAccess.Write, FileShare.Read);
-                var bytes = Encoding.UTF8.GetBytes(line + "\n");
+                var torn = ReadUnlocked().TornLastLine;
+                using var stream = new FileStream(_path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
+                // A crash mid-append leaves a last line with no newline: a torn one was never
+                // confirmed and is cut off, a whole one is ended, so the new entry gets a line of its own.
+                var end = stream.Length;
+                while (end > 0) { stream.Position = end - 1; if (stream.ReadByte() == '\n') break; end--; }
+                if (torn) stream.SetLength(end);
+                var lead = stream.Length > end ? "\n" : "";
+                stream.Position = stream.Length;
+                var bytes = Encoding.UTF8.GetBytes(lead + line + "\n");
                 stream.Write(bytes, 0, bytes.Length);
                 stream.Flush(flushToDisk: true);
                 return true;

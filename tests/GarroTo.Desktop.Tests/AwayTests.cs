@@ -82,6 +82,10 @@ public class AwayTests
         var torn = journal.Read();
         Assert.True(torn.Ok && torn.TornLastLine);
         Assert.Equal(2, torn.Entries.Count);
+        Assert.True(journal.Append(Entry("c")));                           // the torn fragment is cut off, not glued to
+        var after = journal.Read();
+        Assert.True(after.Ok);
+        Assert.Equal(new[] { "a", "b", "c" }, after.Entries.Select(e => e.RecordId));
 
         var lines = File.ReadAllLines(journal.Path_);
         File.WriteAllLines(journal.Path_, [lines[0], "not json", lines[1]]);
