@@ -64,7 +64,8 @@ namespace Renvivo.GarroTo.Desktop
 
         internal static bool IsOurs(string path)
         {
-            if (!File.Exists(path)) return true;
+            // No file, or the empty one an open has just made, holds nothing of ours.
+            if (!File.Exists(path) || new FileInfo(path).Length == 0) return false;
             try
             {
                 using var cn = Fresh(path, SqliteOpenMode.ReadOnly);
@@ -160,6 +161,7 @@ namespace Renvivo.GarroTo.Desktop
             // Move it into place. Both files are on the same drive, so these are renames.
             if (File.Exists(bak)) File.Delete(bak);
             File.Move(path, bak);
+            File.SetLastWriteTimeUtc(bak, DateTime.UtcNow);         // the grace days count from the sealing
             File.Move(enc, path);
             System.IO.File.WriteAllText(bak + ".opens", "0");
 

@@ -223,6 +223,32 @@ public class LocalStoreTests
     }
 
     [Fact]
+    public void Plain_books_are_sealed_and_their_plain_copy_outlives_old_dates_and_a_lost_sealed_file()
+    {
+        using var t = new TempStore();
+        var path = t.Store.DatabasePath;
+        t.Store.Dispose();
+        File.Delete(path);
+        using (var cn = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + path + ";Pooling=False"))
+        {
+            cn.Open();
+            using var c = cn.CreateCommand();
+            c.CommandText = "CREATE TABLE kv(key TEXT PRIMARY KEY, value TEXT NOT NULL, updated_at TEXT NOT NULL);"
+                          + "INSERT INTO kv VALUES('meta', '{\"companies\":[]}', '');";
+            c.ExecuteNonQuery();
+        }
+        File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddDays(-60));   // books last touched two months ago
+
+        Assert.Equal("{\"companies\":[]}", t.Reopen().Get("meta"));
+        var plain = path + ".plain.bak";
+        Assert.True(File.Exists(plain));                                 // the grace days start at the sealing
+        t.Reopen().Dispose();
+        File.Delete(path);                                               // the sealed file lost before the last of the opens
+        t.Reopen();
+        Assert.True(File.Exists(plain));
+    }
+
+    [Fact]
     public void Reopened_store_still_holds_its_books()
     {
         using var t = new TempStore();
