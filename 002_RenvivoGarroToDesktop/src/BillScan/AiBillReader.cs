@@ -60,7 +60,7 @@ public static class AiBillReader
             JsonObject? json = null;
             try { json = JsonNode.Parse(text) as JsonObject; } catch { }
             if (!res.IsSuccessStatusCode || json?["bill"] is not JsonObject filled)
-                return new Result(null, json?["error"]?.GetValue<string>()
+                return new Result(null, Str(json?["error"])
                     is { Length: > 0 } err
                         ? err
                         : "AI Munim's reader answered " + (int)res.StatusCode + ".");
@@ -189,7 +189,7 @@ public static class AiBillReader
 
         bill.Notes.Add(fromGarroTo
             ? "Read from the bill data the supplier's GarroTo put inside this PDF - exact, nothing guessed."
-            : "Read by AI Munim" + (j["handwritten"]?.GetValue<bool>() == true ? " from handwriting" : "")
+            : "Read by AI Munim" + (bill.Handwritten ? " from handwriting" : "")
             + ". Check every line against the paper before saving.");
         if (j["arithmetic"] is JsonArray a)
             foreach (var x in a) if (Str(x) is { Length: > 0 } s) bill.Notes.Add("Does not add up on the paper: " + s);
