@@ -347,6 +347,7 @@ public partial class HostBridge
     // --- the interest meter ---
     public string StorageMeterTake(string key, string id, double amount, double cap)
     {
+        if (!_mayWrite) { LogStorageRefusal(key); return "no:0:0"; }
         try
         {
             var r = _localStore != null
