@@ -181,7 +181,7 @@ public sealed class UpdateService
             // written over, never appended to.
             bool append = res.StatusCode == System.Net.HttpStatusCode.PartialContent && have > 0;
             if (!append && have > 0) { File.Delete(part); have = 0; }
-            if (!res.IsSuccessStatusCode) return "";
+            res.EnsureSuccessStatusCode();   // an error answer throws: Unreachable, not a bad download
             await using (var input  = await res.Content.ReadAsStreamAsync(ct))
             await using (var output = new FileStream(part, append ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None))
                 await input.CopyToAsync(output, 128 << 10, ct);

@@ -16,11 +16,12 @@ public class UpdateTests
     static readonly Dictionary<string, string> Trusted = new() { ["test"] = Key.ExportSubjectPublicKeyInfoPem() };
 
     /// <summary>Puts an installer and its signed manifest in the stand-in's folder; returns the manifest's URL.</summary>
-    static Uri Publish(string version, int ring = 2, bool forgedHash = false, RSA? signer = null, string? manifestName = null)
+    static Uri Publish(string version, int ring = 2, bool forgedHash = false, RSA? signer = null, string? manifestName = null,
+                       bool installer = true)
     {
         var id = Guid.NewGuid().ToString("N");
         var bytes = RandomNumberGenerator.GetBytes(4096);
-        File.WriteAllBytes(Path.Combine(UpdateStub.Folder, "GarroTo-Setup-" + id + ".exe"), bytes);
+        if (installer) File.WriteAllBytes(Path.Combine(UpdateStub.Folder, "GarroTo-Setup-" + id + ".exe"), bytes);
         var manifest = new UpdateManifest
         {
             Version = version, Ring = ring, Size = bytes.Length, Notes = "notes",
@@ -70,6 +71,15 @@ public class UpdateTests
         Assert.Equal(CheckOutcome.Refused, result.Outcome);
         Assert.Contains(forgedHash ? "did not match" : "BadSignature", result.Detail);
         Assert.Empty(Directory.Exists(dir.Sub("app/Updates/9.2.0")) ? Directory.GetFiles(dir.Sub("app/Updates/9.2.0")) : []);
+    }
+
+    [Fact]
+    public async Task Check_reports_an_installer_the_server_will_not_give_as_unreachable()
+    {
+        using var dir = new TempDir();
+        var result = await Check(Service(dir, Publish("9.2.5", installer: false)));
+        Assert.Equal(CheckOutcome.Unreachable, result.Outcome);
+        Assert.Contains("404", result.Detail);
     }
 
     [Fact]
