@@ -17,19 +17,23 @@ public sealed partial class LocalStore : IBookStore, IDisposable
         try { BookCrypto.EncryptInPlace(path); } catch (Exception ex) { LogEncryptFailure(path, ex); }
         var builder = new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadWriteCreate, Cache = SqliteCacheMode.Private };
         var cn = new SqliteConnection(builder.ToString());
-        cn.Open();
-        BookCrypto.Unlock(cn);
-        BookCrypto.RetirePlainOriginal(path, m => LogSecurityNote(m));
-        Exec(cn, "PRAGMA journal_mode=WAL;");
-        Exec(cn, "PRAGMA synchronous=FULL;");
-        Exec(cn, "PRAGMA busy_timeout=5000;");
-        Exec(cn, "PRAGMA wal_autocheckpoint=64;");
-        Exec(cn, "CREATE TABLE IF NOT EXISTS kv(\r\n    key        TEXT PRIMARY KEY,\r\n    value      TEXT NOT NULL,\r\n    updated_at TEXT NOT NULL\r\n);");
-        var before = LegacyPurchaseDuplicates;
-        CreateRowsSchema(cn);
-        if (LegacyPurchaseDuplicates > 0 && LegacyPurchaseDuplicates != before)
-            LogSecurityNote($"Purchase identity: {Path.GetFileName(path)} already holds {LegacyPurchaseDuplicates} supplier bill(s) entered twice - kept as they are; no third copy can be saved.");
-        try { Exec(cn, "PRAGMA wal_checkpoint(TRUNCATE);"); } catch { }
+        try
+        {
+            cn.Open();
+            BookCrypto.Unlock(cn);
+            BookCrypto.RetirePlainOriginal(path, m => LogSecurityNote(m));
+            Exec(cn, "PRAGMA journal_mode=WAL;");
+            Exec(cn, "PRAGMA synchronous=FULL;");
+            Exec(cn, "PRAGMA busy_timeout=5000;");
+            Exec(cn, "PRAGMA wal_autocheckpoint=64;");
+            Exec(cn, "CREATE TABLE IF NOT EXISTS kv(\r\n    key        TEXT PRIMARY KEY,\r\n    value      TEXT NOT NULL,\r\n    updated_at TEXT NOT NULL\r\n);");
+            var before = LegacyPurchaseDuplicates;
+            CreateRowsSchema(cn);
+            if (LegacyPurchaseDuplicates > 0 && LegacyPurchaseDuplicates != before)
+                LogSecurityNote($"Purchase identity: {Path.GetFileName(path)} already holds {LegacyPurchaseDuplicates} supplier bill(s) entered twice - kept as they are; no third copy can be saved.");
+            try { Exec(cn, "PRAGMA wal_checkpoint(TRUNCATE);"); } catch { }
+        }
+        catch { SqliteConnection.ClearPool(cn); cn.Dispose(); throw; }   // a half-opened book keeps no handle
         _open[path] = cn;
         return cn;
     }

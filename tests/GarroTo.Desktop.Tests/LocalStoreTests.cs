@@ -249,6 +249,17 @@ public class LocalStoreTests
     }
 
     [Fact]
+    public void A_book_that_will_not_open_leaves_no_file_handle_behind()
+    {
+        using var dir = new TempDir();
+        var path = Path.Combine(dir.Path, "instance.renvivo");
+        File.WriteAllBytes(path, Enumerable.Repeat((byte)7, 4096).ToArray());   // not a book at all
+        Assert.ThrowsAny<Exception>(() => new LocalStore(dir.Path));
+        Assert.ThrowsAny<Exception>(() => new LocalStore(dir.Path));
+        Assert.DoesNotContain(path, Directory.GetFiles("/proc/self/fd").Select(fd => new FileInfo(fd).LinkTarget));
+    }
+
+    [Fact]
     public void Reopened_store_still_holds_its_books()
     {
         using var t = new TempStore();
