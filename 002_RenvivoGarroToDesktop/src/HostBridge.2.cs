@@ -400,9 +400,10 @@ public partial class HostBridge
                 if (dialog.ShowDialog(_window) != true) return "";
 
                 bool ok = await _window.Web.CoreWebView2.PrintToPdfAsync(dialog.FileName, A4Settings(paperJson));
-                if (ok)
-                    await EmbedBillData(dialog.FileName);
-                return ok ? dialog.FileName : "";
+                // A failed render is an error the user sees, not a cancel.
+                if (!ok) throw new IOException("The page could not be saved as a PDF.");
+                await EmbedBillData(dialog.FileName);
+                return dialog.FileName;
             });
         }
         catch (Exception e)
@@ -558,7 +559,8 @@ public partial class HostBridge
         try
         {
             // If the default queue cannot be read, deflt stays "" and no row is marked default.
-            deflt = LocalPrintServer.GetDefaultPrintQueue()?.FullName ?? "";
+            using var defaultQueue = LocalPrintServer.GetDefaultPrintQueue();
+            deflt = defaultQueue?.FullName ?? "";
         }
         catch { }
 
