@@ -11,7 +11,7 @@ namespace Renvivo.GarroTo.Desktop;
 /// will let another device reach this server's port.
 ///
 /// The read consults the live policy (HNetCfg.FwPolicy2 over COM, no admin needed). It matches
-/// enabled inbound TCP rules on the active, enforcing profiles, either by executable or, for
+/// enabled inbound TCP rules on the active, enforcing profiles, either by executable (on its ports) or, for
 /// rules with an empty <c>ApplicationName</c>, by local port. Any matching BLOCK rule wins;
 /// otherwise any matching ALLOW rule means the port is open; otherwise nothing covers it.
 ///
@@ -42,7 +42,8 @@ public static class FirewallCheck
     ///   <item>Else an enabled ALLOW rule matching the exe or the port → <see cref="FwVerdict.Allowed"/>;</item>
     ///   <item>Else <see cref="FwVerdict.NoRule"/>.</item>
     /// </list>
-    /// Matching is by exe (same file) OR, for rules with an empty <c>ApplicationName</c>, by port.</para>
+    /// Matching is by exe (same file, on any port or one its ports cover) OR, for rules with an empty
+    /// <c>ApplicationName</c>, by port.</para>
     /// </summary>
     public static FwVerdict Decide(int onProfiles, IEnumerable<FwRule> rules, string exePath, int port)
     {
@@ -53,7 +54,8 @@ public static class FirewallCheck
             r.Inbound &&
             (r.Profiles & onProfiles) != 0 &&
             (r.Protocol == ProtoTcp || r.Protocol == ProtoAny) &&
-            (SameExe(r.Application, exePath) || (string.IsNullOrWhiteSpace(r.Application) && PortIn(r.LocalPorts, port))))
+            (SameExe(r.Application, exePath) && (string.IsNullOrWhiteSpace(r.LocalPorts) || PortIn(r.LocalPorts, port))
+             || (string.IsNullOrWhiteSpace(r.Application) && PortIn(r.LocalPorts, port))))
             .ToList();
         // Any BLOCK wins.
         if (candidates.Any(r => !r.Allow))
