@@ -339,14 +339,15 @@ public static class GoogleDriveBackup
         catch { }
 
         var st = Read(configDir);
-        if (!string.Equals(st.Email, email, StringComparison.OrdinalIgnoreCase))
+        if (email.Length > 0 && !string.Equals(st.Email, email, StringComparison.OrdinalIgnoreCase))
         {
-            // A different account than before: start again rather than adding to theirs.
+            // A different account than before (an unread address says nothing either way): start
+            // again rather than adding to theirs.
             st.FolderId = "";
             st.Uploads = new();
             st.UsedBytes = st.LimitBytes = st.OursBytes = 0;
         }
-        st.Email = email;
+        if (email.Length > 0) st.Email = email;
         st.RefreshTokenProtected = Protect(refresh);
         st.LastError = "";
         Write(configDir, st);
@@ -666,6 +667,7 @@ public static class GoogleDriveBackup
             if (!apply) return ("", plan.Count, plan.Sum(c => c.Bytes), copies.Count - plan.Count);
 
             int gone = 0; long goneBytes = 0;
+            var goneIds = new HashSet<string>();
             foreach (var c in plan)
             {
                 using var req = new HttpRequestMessage(new HttpMethod("PATCH"),
@@ -673,11 +675,10 @@ public static class GoogleDriveBackup
                 req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", access);
                 req.Content = new StringContent("{\"trashed\":true}", System.Text.Encoding.UTF8, "application/json");
                 using var res = await http.SendAsync(req).ConfigureAwait(false);
-                if (res.IsSuccessStatusCode) { gone++; goneBytes += c.Bytes; }
+                if (res.IsSuccessStatusCode) { gone++; goneBytes += c.Bytes; goneIds.Add(c.Id); }
             }
 
             st = Read(configDir);
-            var goneIds = plan.Select(p => p.Id).ToHashSet();
             st.Uploads.RemoveAll(u => goneIds.Contains(u.FileId));
             st.AskSnoozedUntil = ""; // they did the thing they were asked to do
             await RefreshQuotaAsync(http, access, st).ConfigureAwait(false);
