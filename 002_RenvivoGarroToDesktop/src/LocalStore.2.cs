@@ -38,7 +38,7 @@ public sealed partial class LocalStore : IBookStore, IDisposable
         return cn;
     }
     private static void LogEncryptFailure(string path, Exception ex) => LogSecurityNote("could not encrypt " + Path.GetFileName(path) + ": " + ex.Message);
-    private static void LogSecurityNote(string message) { try { LogFile.Append(Path.Combine(AppPaths.LogsDir, "security.log"), $"{DateTime.Now:u}  {message}" + Environment.NewLine, System.Text.Encoding.ASCII); } catch { /* notice only */ } }
+    private static void LogSecurityNote(string message) { try { LogFile.Append(Path.Combine(AppPaths.LogsDir, "security.log"), $"{DateTime.Now:u}  {message}" + Environment.NewLine, System.Text.Encoding.UTF8); } catch { /* notice only */ } }
     private static void Exec(SqliteConnection cn, string sql) { using var c = cn.CreateCommand(); c.CommandText = sql; c.ExecuteNonQuery(); }
 }
 }

@@ -326,7 +326,7 @@ public sealed class UpdateService
         {
             Directory.CreateDirectory(AppPaths.LogsDir);
             LogFile.Append(Path.Combine(AppPaths.LogsDir, "update.log"),
-                $"{DateTime.Now:u}  {line}{Environment.NewLine}", Encoding.ASCII);
+                $"{DateTime.Now:u}  {line}{Environment.NewLine}", Encoding.UTF8);
         }
         catch { }
     }

@@ -31,7 +31,7 @@ public sealed class BillScanService
                 Directory.CreateDirectory(AppPaths.LogsDir);
                 LogFile.Append(Path.Combine(AppPaths.LogsDir, "billscan.log"),
                     $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}  {Path.GetFileName(path)}  " +
-                    $"{ex}{Environment.NewLine}", System.Text.Encoding.ASCII);
+                    $"{ex}{Environment.NewLine}", System.Text.Encoding.UTF8);
             }
             catch { }
             return System.Text.Json.JsonSerializer.Serialize(new { error = Friendly(ex) });
