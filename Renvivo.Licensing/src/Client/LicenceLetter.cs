@@ -17,10 +17,10 @@ namespace Renvivo.Licensing.Client
         {
             var who = string.IsNullOrWhiteSpace(p.CustomerName) ? "customer" : p.CustomerName;
             var co  = p.RegisteredCompanyName ?? p.ShopName;
-            var ed  = Renvivo.Licensing.Domain.EditionCatalog.Get(p.Edition);
+            var spec = EditionCatalog.Get(p.Edition);
             // The catalog is the PER-SEAT floor; a licence may carry MORE on
             // top of it, and the letter describes what was actually supplied.
-            var extraSeat = System.Math.Max(ed.ExtraUsers, p.ExtraUsers);
+            var extraSeat = Math.Max(spec.ExtraUsers, p.ExtraUsers);
 
             var sb = new StringBuilder();
             sb.AppendLine($"Dear {who},");
@@ -33,7 +33,7 @@ namespace Renvivo.Licensing.Client
             sb.AppendLine($"  Registered to    {co}");
             if (!string.IsNullOrWhiteSpace(p.Gstin))
                 sb.AppendLine($"  GSTIN            {p.Gstin}");
-            sb.AppendLine($"  Companies        {Words(ed.MaxCompanies)}");
+            sb.AppendLine($"  Companies        {Words(spec.MaxCompanies)}");
             sb.AppendLine($"  Runs on          {p.MaxActivations} computer{(p.MaxActivations == 1 ? "" : "s")}");
             if (extraSeat > 0)
                 sb.AppendLine($"  Extra counters   {extraSeat} (sharing one shop's books over your own network)");

@@ -63,8 +63,8 @@ public static class MailSender
     public static int TimeoutFor(long attachmentBytes)
     {
         var bytes = Math.Max(0, attachmentBytes) * 4 / 3;
-        var seconds = 30_000L + bytes * 1_000 / 40_000;
-        return (int)Math.Min(1_200_000, seconds);
+        var milliseconds = 30_000L + bytes * 1_000 / 40_000;
+        return (int)Math.Min(1_200_000, milliseconds);
     }
 
     /// <summary>
@@ -84,8 +84,8 @@ public static class MailSender
         {
             long total = 0;
             foreach (var path in message.Attachments ?? Array.Empty<string>())
-                if (!string.IsNullOrWhiteSpace(path) && System.IO.File.Exists(path))
-                    total += new System.IO.FileInfo(path).Length;
+                if (!string.IsNullOrWhiteSpace(path) && File.Exists(path))
+                    total += new FileInfo(path).Length;
             timeoutMs = TimeoutFor(total);
         }
 
@@ -101,7 +101,7 @@ public static class MailSender
             mail.To.Add(message.To);
 
             foreach (var path in message.Attachments ?? Array.Empty<string>())
-                if (!string.IsNullOrWhiteSpace(path) && System.IO.File.Exists(path))
+                if (!string.IsNullOrWhiteSpace(path) && File.Exists(path))
                     mail.Attachments.Add(new Attachment(path));
 
             using var client = new SmtpClient(account.Host, account.Port)

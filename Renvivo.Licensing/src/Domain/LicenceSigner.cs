@@ -23,7 +23,7 @@ public sealed class LicenceSigner
     public LicenceSigner(string privateKeyPem, string keyId = CurrentKeyId)
     {
         _rsa = RSA.Create();
-        _rsa.ImportFromPem(privateKeyPem.AsSpan());
+        _rsa.ImportFromPem(privateKeyPem);
         _keyId = keyId;
     }
 

@@ -63,7 +63,7 @@ public sealed class CounterSlots
                     now);
             }
 
-            var behind = MayBillAt(clientVersion, ownerVersion);
+            var upToDate = MayBillAt(clientVersion, ownerVersion);
 
             if (_held.TryGetValue(clientId, out var mine))
             {
@@ -71,10 +71,10 @@ public sealed class CounterSlots
                 {
                     HeldUntil = now.AddSeconds(LeaseSeconds),
                     Version = clientVersion,
-                    MayBill = behind
+                    MayBill = upToDate
                 };
                 return new SlotResult(true, mine.SlotId, HeartbeatSeconds,
-                    behind ? "" : BehindMessage, Snapshot(), behind);
+                    upToDate ? "" : BehindMessage, Snapshot(), upToDate);
             }
 
             if (extraUsers <= 0)
@@ -100,11 +100,11 @@ public sealed class CounterSlots
                 string.IsNullOrWhiteSpace(machineName) ? "(unnamed)" : machineName.Trim(),
                 now.AddSeconds(LeaseSeconds),
                 clientVersion ?? "",
-                behind);
+                upToDate);
             _held[clientId] = slot;
 
             return new SlotResult(true, slot.SlotId, HeartbeatSeconds,
-                behind ? "" : BehindMessage, Snapshot(), behind);
+                upToDate ? "" : BehindMessage, Snapshot(), upToDate);
         }
     }
 

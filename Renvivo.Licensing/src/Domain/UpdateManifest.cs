@@ -176,24 +176,24 @@ namespace Renvivo.Licensing.Domain
                 return UpdateVerifyResult.BadSignature;
             }
 
-            UpdateManifest? m;
-            try { m = UpdateManifestJson.Deserialize(file.ManifestJson); }
+            UpdateManifest? parsed;
+            try { parsed = UpdateManifestJson.Deserialize(file.ManifestJson); }
             catch (JsonException) { return UpdateVerifyResult.Malformed; }
-            if (m is null)
+            if (parsed is null)
                 return UpdateVerifyResult.Malformed;
 
-            if (m.Schema < MinSupportedSchema || m.Schema > MaxSupportedSchema)
+            if (parsed.Schema < MinSupportedSchema || parsed.Schema > MaxSupportedSchema)
                 return UpdateVerifyResult.UnsupportedSchema;
 
             // Fields we will present to a reader, and will compare numerically
             // — so they are validated HERE rather than trusted because the
             // signature covers them. A valid signature says who wrote it, not
             // that it is well-formed.
-            if (!UpdatePolicy.IsVersion(m.Version))   return UpdateVerifyResult.Malformed;
-            if (!UpdatePolicy.IsHttpsUrl(m.Url))      return UpdateVerifyResult.Malformed;
-            if (!UpdatePolicy.IsSha256(m.Sha256))     return UpdateVerifyResult.Malformed;
+            if (!UpdatePolicy.IsVersion(parsed.Version))   return UpdateVerifyResult.Malformed;
+            if (!UpdatePolicy.IsHttpsUrl(parsed.Url))      return UpdateVerifyResult.Malformed;
+            if (!UpdatePolicy.IsSha256(parsed.Sha256))     return UpdateVerifyResult.Malformed;
 
-            manifest = m;
+            manifest = parsed;
             return UpdateVerifyResult.Valid;
         }
     }
@@ -210,13 +210,13 @@ namespace Renvivo.Licensing.Domain
         /// </summary>
         public static bool IsNewer(string offered, string installed)
         {
-            if (!System.Version.TryParse(Canonical(offered), out var o)) return false;
-            if (!System.Version.TryParse(Canonical(installed), out var i)) return false;
+            if (!Version.TryParse(Canonical(offered), out var o)) return false;
+            if (!Version.TryParse(Canonical(installed), out var i)) return false;
             return o > i;
         }
 
         /// <summary>Accepts "1.4", "1.4.0", "1.4.0.0"; rejects anything that is not a dotted number.</summary>
-        public static bool IsVersion(string? s) => System.Version.TryParse((s ?? "").Trim(), out _);
+        public static bool IsVersion(string? s) => Version.TryParse((s ?? "").Trim(), out _);
 
         public static bool IsHttpsUrl(string? s)
             => Uri.TryCreate((s ?? "").Trim(), UriKind.Absolute, out var u)
