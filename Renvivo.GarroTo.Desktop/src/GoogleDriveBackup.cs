@@ -791,12 +791,12 @@ public static class GoogleDriveBackup
 
     public sealed record Copy(string Id, string Day, long Bytes);
 
-    static async Task<(System.Text.Json.JsonElement Root, string Error)> PostFormAsync(HttpClient http, string url,
+    static async Task<(JsonElement Root, string Error)> PostFormAsync(HttpClient http, string url,
                                                                                       Dictionary<string, string> form)
     {
         using var res = await http.PostAsync(url, new FormUrlEncodedContent(form)).ConfigureAwait(false);
         var body = await res.Content.ReadAsStringAsync().ConfigureAwait(false);
-        System.Text.Json.JsonElement j = default;
+        JsonElement j = default;
         try { j = JsonDocument.Parse(string.IsNullOrWhiteSpace(body) ? "{}" : body).RootElement; } catch { }
         if (res.IsSuccessStatusCode) return (j, "");
         var err = j.ValueKind == JsonValueKind.Object ? (Str(j, "error") + " " + Str(j, "error_description")).Trim() : "";

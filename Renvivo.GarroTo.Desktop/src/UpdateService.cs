@@ -104,7 +104,7 @@ public sealed class UpdateService
     {
         if (!MayCheck()) return new(CheckOutcome.NotEntitled, null, "support has lapsed — no check was made");
 
-        UpdateManifestFile? m;
+        UpdateManifestFile? manifest;
         try
         {
             using var resp = await http.GetAsync(_manifestUrl, ct);
@@ -113,29 +113,29 @@ public sealed class UpdateService
             // Case-insensitive and tolerant of unknown keys, so a hand edit or a
             // quote style does not cost the install its update.
             var opts = new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true, ReadCommentHandling = System.Text.Json.JsonCommentHandling.Skip, AllowTrailingCommas = true, NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowReadingFromString, UnknownTypeHandling = System.Text.Json.Serialization.JsonUnknownTypeHandling.JsonNode };
-            m = System.Text.Json.JsonSerializer.Deserialize<UpdateManifestFile>(wire, opts);
+            manifest = System.Text.Json.JsonSerializer.Deserialize<UpdateManifestFile>(wire, opts);
         }
         catch (Exception e) { return new(CheckOutcome.Unreachable, null, e.GetBaseException().Message); }
 
-        if (m is null)
+        if (manifest is null)
         {
             // The JSON parsed to nothing at all.
             return new(CheckOutcome.Refused, null, "offer file present but not recognised (format error)");
         }
 
-        var v = new UpdateVerifier(_keys).Verify(m, out var signed);
-        if (v != UpdateVerifyResult.Valid || signed is null)
+        var verdict = new UpdateVerifier(_keys).Verify(manifest, out var signed);
+        if (verdict != UpdateVerifyResult.Valid || signed is null)
         {
             // Say which check actually went wrong.
-            string why = v switch
+            string why = verdict switch
             {
-                UpdateVerifyResult.UnknownKeyId => $"signed by a key we do not recognise (id {m.KeyId}; we trust {string.Join(", ", _keys.Keys)})",
-                UpdateVerifyResult.BadSignature => $"signature for key {m.KeyId} did not verify",
+                UpdateVerifyResult.UnknownKeyId => $"signed by a key we do not recognise (id {manifest.KeyId}; we trust {string.Join(", ", _keys.Keys)})",
+                UpdateVerifyResult.BadSignature => $"signature for key {manifest.KeyId} did not verify",
                 UpdateVerifyResult.Malformed    => "recorded hash is not a hash at all",
-                _ => v.ToString(),
+                _ => verdict.ToString(),
             };
-            Log($"REFUSED a manifest from {_manifestUrl}: {v} — {why}");
-            return new(CheckOutcome.Refused, null, v + ": " + why);
+            Log($"REFUSED a manifest from {_manifestUrl}: {verdict} — {why}");
+            return new(CheckOutcome.Refused, null, verdict + ": " + why);
         }
 
         if (!UpdatePolicy.IsNewer(signed.Version, BuildInfo.Version))
@@ -229,7 +229,7 @@ public sealed class UpdateService
         var args = "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART "
                  + "\"/DIR=" + _appRoot + "\"";
         // Keep an installer log.
-        try { var log = System.IO.Path.Combine(AppPaths.LogsDir, "installer-" + System.IO.Path.GetFileNameWithoutExtension(stagedPath) + ".log"); args += " \"/LOG=" + log + "\""; } catch { }
+        try { var log = Path.Combine(AppPaths.LogsDir, "installer-" + Path.GetFileNameWithoutExtension(stagedPath) + ".log"); args += " \"/LOG=" + log + "\""; } catch { }
         return new ApplyPlan(stagedPath, args,
             "GarroTo will close, update, and open again.");
     }
@@ -242,18 +242,18 @@ public sealed class UpdateService
     {
         try
         {
-            using var z = System.IO.Compression.ZipFile.OpenRead(zipPath);
-            System.IO.Compression.ZipArchiveEntry? one = null;
+            using var z = ZipFile.OpenRead(zipPath);
+            ZipArchiveEntry? one = null;
             foreach (var e in z.Entries)
                 if (e.Name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) { if (one != null) return ""; one = e; }
             if (one == null) return "";
-            var dest = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(zipPath)!, one.Name);
+            var dest = Path.Combine(Path.GetDirectoryName(zipPath)!, one.Name);
             // Extract to a temporary name and rename, so a half-written installer
             // never sits under the real name.
             var tmp = dest + ".part";
             one.ExtractToFile(tmp, overwrite: true);
-            if (System.IO.File.Exists(dest)) System.IO.File.Delete(dest);
-            System.IO.File.Move(tmp, dest);
+            if (File.Exists(dest)) File.Delete(dest);
+            File.Move(tmp, dest);
             return dest;
         }
         catch { return ""; }
@@ -265,7 +265,7 @@ public sealed class UpdateService
         {
             // The update IS the shutdown — without this the watchdog reads the quit as a crash.
             Watchdog.MarkStopped(AppPaths.ConfigDir, stopped: true);
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(plan.Installer)
+            Process.Start(new ProcessStartInfo(plan.Installer)
             {
                 Arguments = plan.Arguments, UseShellExecute = true
             });

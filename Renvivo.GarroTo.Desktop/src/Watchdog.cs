@@ -32,7 +32,7 @@ public static class Watchdog
     /// <see cref="Apply"/> refuses then and says so.
     public static string? TaskCommand(string exePath)
     {
-        string command = "\"" + exePath + "\" " + "--background" + " " + Flag;
+        string command = "\"" + exePath + "\" " + Program.BackgroundFlag + " " + Flag;
         return command.Length <= 261 ? command : null;
     }
 
@@ -134,17 +134,17 @@ public static class Watchdog
                     log?.Invoke("watchdog not made: the program's path is too long for Task Scheduler");
                     return false;
                 }
-                string xml = Path.Combine(Path.GetTempPath(), "garroto-watch-" + Guid.NewGuid().ToString("N") + ".xml");
+                string xmlPath = Path.Combine(Path.GetTempPath(), "garroto-watch-" + Guid.NewGuid().ToString("N") + ".xml");
                 try
                 {
                     // UTF-16 LE with its byte order mark, which is what the XML declares.
-                    File.WriteAllText(xml, TaskXml(exePath, Environment.UserDomainName + "\\" + Environment.UserName),
+                    File.WriteAllText(xmlPath, TaskXml(exePath, Environment.UserDomainName + "\\" + Environment.UserName),
                         new UnicodeEncoding(bigEndian: false, byteOrderMark: true));
-                    int code = run(CreateArgs(appRoot, xml));
+                    int code = run(CreateArgs(appRoot, xmlPath));
                     if (code != 0) log?.Invoke($"watchdog not made: schtasks said {code}");
                     return code == 0;
                 }
-                finally { try { File.Delete(xml); } catch { } }
+                finally { try { File.Delete(xmlPath); } catch { } }
             }
             else
             {

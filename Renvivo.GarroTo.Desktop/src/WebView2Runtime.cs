@@ -14,17 +14,17 @@ internal static class WebView2Runtime
     internal static string? BrowserFolder()
     {
         string? overridden = Environment.GetEnvironmentVariable("RENVIVO_WEBVIEW2_DIR");
-        if (!string.IsNullOrWhiteSpace(overridden)) return Looks(overridden) ? overridden : null;
+        if (!string.IsNullOrWhiteSpace(overridden)) return HasRuntime(overridden) ? overridden : null;
         try
         {
             string beside = Path.Combine(AppContext.BaseDirectory, FolderName);
-            return Looks(beside) ? beside : null;
+            return HasRuntime(beside) ? beside : null;
         }
         catch { return null; }
     }
 
     /// The file that actually runs WebView2 - not merely a folder that is there.
-    static bool Looks(string dir)
+    static bool HasRuntime(string dir)
     {
         try { return File.Exists(Path.Combine(dir, "msedgewebview2.exe")); }
         catch { return false; }
