@@ -552,7 +552,7 @@ public partial class HostBridge
     /// <summary>Every printer the system knows about, with the facts that decide whether a
     /// job can go to it unattended, and the name of the default printer. A printer whose
     /// state cannot be read is listed as online and not paused.</summary>
-    private static (List<PrinterRow>, string) InstalledPrinters()
+    private static (List<PrinterRow> Rows, string Default) InstalledPrinters()
     {
         var rows = new List<PrinterRow>();
         string deflt = "";
@@ -647,7 +647,7 @@ public partial class HostBridge
         {
             // File-writing and offline printers are dropped, but paused ones still count as
             // usable.
-            var usable = InstalledPrinters().Item1
+            var usable = InstalledPrinters().Rows
                 .FindAll(p => !p.WritesToFile && !p.Offline);
             string d = usable.Find(p => p.IsDefault)?.Name;
             // Example: the default is offline and "Brother" and "Epson" are usable, so "Brother"
@@ -758,8 +758,8 @@ public partial class HostBridge
         string lit = JsonSerializer.Serialize(css);
         // The fixed id lets repeated calls reuse one style element instead of adding more.
         // appendChild moves it last, so its rules come after the page's own.
-        return "(function(){var e=document.getElementById('renvivo-host-page')"
-             + "||document.createElement('style');e.id='renvivo-host-page';"
+        return "(function(){var e=document.getElementById('" + HostPageStyleId + "')"
+             + "||document.createElement('style');e.id='" + HostPageStyleId + "';"
              + $"e.textContent={lit};(document.body||document.documentElement).appendChild(e);}})();";
     }
 

@@ -69,11 +69,8 @@ public partial class HostBridge
     private string? _shopToken;       // the log-in token, until this run ends
     private int _billPagesLeft = -1;
     private const string HostPageStyleId = "renvivo-host-page";
-    /// <summary>
-    /// The id inside this script must stay equal to HostPageStyleId, or the script will find no
-    /// element and leave the injected page style in place.
-    /// </summary>
-    internal const string RemovePageCssScript = "(function(){var e=document.getElementById('renvivo-host-page');if(e)e.remove();})();";
+    /// <summary>Takes out the style element AddPageCssScript put in.</summary>
+    internal const string RemovePageCssScript = "(function(){var e=document.getElementById('" + HostPageStyleId + "');if(e)e.remove();})();";
     private bool _printing;
     private const int PrintWaitMs = 20000;
     private HashSet<string>? _scanKnown;
@@ -296,14 +293,14 @@ public partial class HostBridge
         // The page passes numbers as doubles; the cast to long drops any fraction, so an expectGen
         // of 3.9 takes the fence at generation 3. The fence goes to _store directly, with no
         // device id even on a local store.
-        try { return JsonSerializer.Serialize<object>(LocalStore.FenceWire(_store.FenceTake(key, id, owner, session, (long)expectGen, (long)staleMs))); }
+        try { return JsonSerializer.Serialize(LocalStore.FenceWire(_store.FenceTake(key, id, owner, session, (long)expectGen, (long)staleMs))); }
         catch (Exception ex) { LogStorageFailure("fence-take", ex); return "{\"result\":\"failed\"}"; }
     }
 
     public string StorageFenceRead(string key, string id)
     {
         // A read needs no gate, so the fence can still be inspected while writes are refused.
-        try { return JsonSerializer.Serialize<object>(LocalStore.FenceWire(_store.FenceRead(key, id))); }
+        try { return JsonSerializer.Serialize(LocalStore.FenceWire(_store.FenceRead(key, id))); }
         catch (Exception ex) { LogStorageFailure("fence-read", ex); return "{\"result\":\"failed\"}"; }
     }
 
@@ -322,7 +319,7 @@ public partial class HostBridge
             var r = _localStore is not null
                 ? _localStore.FencedBatch(fenceKey, fenceId, (long)gen, owner, ops, DeviceId)
                 : _store.FencedBatch(fenceKey, fenceId, (long)gen, owner, ops);
-            return JsonSerializer.Serialize<object>(LocalStore.BatchWire(r));
+            return JsonSerializer.Serialize(LocalStore.BatchWire(r));
         }
         catch (Exception ex) { LogStorageFailure("fenced-batch", ex); return "{\"result\":\"failed\",\"index\":-1}"; }
     }
@@ -400,18 +397,18 @@ public partial class HostBridge
             // All changes are parsed and checked before the store sees any, so a bad entry refuses
             // the whole batch and no row changes.
             var changes = new List<(string, string, double)>();
-            using (var doc = System.Text.Json.JsonDocument.Parse(changesJson ?? "[]"))
+            using (var doc = JsonDocument.Parse(changesJson ?? "[]"))
             {
                 // A root that is not an array, such as a single object, is refused with an empty
                 // result.
-                if (doc.RootElement.ValueKind != System.Text.Json.JsonValueKind.Array) return "[]";
+                if (doc.RootElement.ValueKind != JsonValueKind.Array) return "[]";
                 foreach (var el in doc.RootElement.EnumerateArray())
                 {
                     // A missing or non-string id or field is passed on as an empty string, not
                     // treated as an error.
-                    var id = el.TryGetProperty("id", out var i) && i.ValueKind == System.Text.Json.JsonValueKind.String
+                    var id = el.TryGetProperty("id", out var i) && i.ValueKind == JsonValueKind.String
                         ? i.GetString() ?? "" : "";
-                    var field = el.TryGetProperty("field", out var f) && f.ValueKind == System.Text.Json.JsonValueKind.String
+                    var field = el.TryGetProperty("field", out var f) && f.ValueKind == JsonValueKind.String
                         ? f.GetString() ?? "" : "";
                     // A missing delta becomes NaN and is refused on the next line; a delta that is
                     // present but not a JSON number makes TryGetDouble throw, which lands in the
@@ -427,7 +424,7 @@ public partial class HostBridge
                 : _store.AdjustMany(key, changes);
             // The results come out in the same order as the changes, for example
             // [{"ok":true,"value":7},{"ok":false,"value":0}].
-            return System.Text.Json.JsonSerializer.Serialize(
+            return JsonSerializer.Serialize(
                 rs.Select(r => new { ok = r.Found, value = r.NewValue }));
         }
         catch (Exception ex)
@@ -555,7 +552,7 @@ public partial class HostBridge
         _refusalLogged = true;
         try
         {
-            string path = System.IO.Path.Combine(AppPaths.LogsDir, "security.log");
+            string path = Path.Combine(AppPaths.LogsDir, "security.log");
             // The two wordings follow how the gate was closed: the bill window, or the build being
             // newer than the licence's support cover.
             string line = _billWindow
