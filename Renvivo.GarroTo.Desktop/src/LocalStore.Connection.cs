@@ -11,7 +11,7 @@ public sealed partial class LocalStore : IBookStore, IDisposable
 {
     private SqliteConnection Conn(string path)
     {
-        Net6Compat.ThrowIfDisposed(_disposed, this);
+        ObjectDisposedException.ThrowIf(_disposed, this);
         if (_open.TryGetValue(path, out var existing)) return existing;
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         try { BookCrypto.EncryptInPlace(path); } catch (Exception ex) { LogEncryptFailure(path, ex); }

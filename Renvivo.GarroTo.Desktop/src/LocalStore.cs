@@ -57,7 +57,7 @@ namespace Renvivo.GarroTo.Desktop
                 return new ChangeSet("", 0, res);
             lock (_gate)
             {
-                Net6Compat.ThrowIfDisposed(_disposed, this);
+                ObjectDisposedException.ThrowIf(_disposed, this);
                 // All entities are read from the file that the first entity's key maps to.
                 var f = FileForUnlocked(CompanyYearKey(companyId, year, entities[0]));
                 // No file yet means there is nothing to diff, so every entity is marked absent and
@@ -147,7 +147,7 @@ namespace Renvivo.GarroTo.Desktop
                 return ClaimResult.Failed;
             lock (_gate)
             {
-                Net6Compat.ThrowIfDisposed(_disposed, this);
+                ObjectDisposedException.ThrowIf(_disposed, this);
                 JsonNode parsed;
                 try { parsed = JsonNode.Parse(recordJson); }
                 catch (JsonException) { return ClaimResult.Failed; }
@@ -230,7 +230,7 @@ namespace Renvivo.GarroTo.Desktop
                 return (false, recovery);
             lock (_gate)
             {
-                Net6Compat.ThrowIfDisposed(_disposed, this);
+                ObjectDisposedException.ThrowIf(_disposed, this);
                 var path = FileForUnlocked(key);
                 var text = ReadRawUnlocked(path, key);
                 JsonObject doc;
@@ -278,7 +278,7 @@ namespace Renvivo.GarroTo.Desktop
                 return new MeterResult("failed", 0, 0);
             lock (_gate)
             {
-                Net6Compat.ThrowIfDisposed(_disposed, this);
+                ObjectDisposedException.ThrowIf(_disposed, this);
                 var path = FileForUnlocked(key);
                 var text = ReadRawUnlocked(path, key);
                 JsonObject doc;
@@ -325,7 +325,7 @@ namespace Renvivo.GarroTo.Desktop
             if (string.IsNullOrEmpty(key) || string.IsNullOrEmpty(recordId) || string.IsNullOrEmpty(field)) return (false, 0);
             lock (_gate)
             {
-                Net6Compat.ThrowIfDisposed(_disposed, this);
+                ObjectDisposedException.ThrowIf(_disposed, this);
                 var path = FileForUnlocked(key);
                 var adjConn = Conn(path);
                 // Because of short-circuiting, EnsureRowsUnlocked runs only for candidate keys
@@ -373,7 +373,7 @@ namespace Renvivo.GarroTo.Desktop
             if (string.IsNullOrEmpty(key) || changes == null || changes.Count == 0) return results;
             lock (_gate)
             {
-                Net6Compat.ThrowIfDisposed(_disposed, this);
+                ObjectDisposedException.ThrowIf(_disposed, this);
                 var path = FileForUnlocked(key);
                 var c = Conn(path);
                 // Keys not held as rows fall back to one AdjustNumber per change. Re-entering
@@ -622,7 +622,7 @@ namespace Renvivo.GarroTo.Desktop
             if (string.IsNullOrEmpty(key)) return null;
             lock (_gate)
             {
-                Net6Compat.ThrowIfDisposed(_disposed, this);
+                ObjectDisposedException.ThrowIf(_disposed, this);
                 var path = FileForUnlocked(key);
                 // A read never creates a book file.
                 return File.Exists(path) || _open.ContainsKey(path) ? ReadRawUnlocked(path, key) : null;
@@ -648,7 +648,7 @@ namespace Renvivo.GarroTo.Desktop
         {
             lock (_gate)
             {
-                Net6Compat.ThrowIfDisposed(_disposed, this);
+                ObjectDisposedException.ThrowIf(_disposed, this);
                 return RunOpsUnlocked(new[] { op }, writer).Result == "ok";
             }
         }
@@ -666,7 +666,7 @@ namespace Renvivo.GarroTo.Desktop
             catch (JsonException) { return false; }
             lock (_gate)
             {
-                Net6Compat.ThrowIfDisposed(_disposed, this);
+                ObjectDisposedException.ThrowIf(_disposed, this);
                 var path = FileForUnlocked(key);
                 var text = ReadRawUnlocked(path, key);
                 JsonObject doc;
@@ -703,7 +703,7 @@ namespace Renvivo.GarroTo.Desktop
             session ??= "";
             lock (_gate)
             {
-                Net6Compat.ThrowIfDisposed(_disposed, this);
+                ObjectDisposedException.ThrowIf(_disposed, this);
                 var c = Conn(FileForUnlocked(key));
                 var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 var (cur, at) = FenceRowUnlocked(c, key, id);
@@ -722,7 +722,7 @@ namespace Renvivo.GarroTo.Desktop
             if (string.IsNullOrEmpty(key) || string.IsNullOrEmpty(id)) return new FenceState("failed", "", "", 0);
             lock (_gate)
             {
-                Net6Compat.ThrowIfDisposed(_disposed, this);
+                ObjectDisposedException.ThrowIf(_disposed, this);
                 return FenceRowUnlocked(Conn(FileForUnlocked(key)), key, id).state;
             }
         }
@@ -744,7 +744,7 @@ namespace Renvivo.GarroTo.Desktop
             if (string.IsNullOrEmpty(fenceKey) || string.IsNullOrEmpty(fenceId) || ops == null) return new BatchResult("failed", -1);
             lock (_gate)
             {
-                Net6Compat.ThrowIfDisposed(_disposed, this);
+                ObjectDisposedException.ThrowIf(_disposed, this);
                 var (fence, _) = FenceRowUnlocked(Conn(FileForUnlocked(fenceKey)), fenceKey, fenceId);
                 if (fence.Gen == 0 || fence.Gen != gen || fence.Owner != owner) return new BatchResult("fenced", -1);
                 return RunOpsUnlocked(ops, writer);
@@ -833,7 +833,7 @@ namespace Renvivo.GarroTo.Desktop
         {
             lock (_gate)
             {
-                Net6Compat.ThrowIfDisposed(_disposed, this);
+                ObjectDisposedException.ThrowIf(_disposed, this);
                 var keys = new List<string>();
                 var paths = new List<string> { DatabasePath };
                 foreach (var dir in _folderOf.Values.Where(Directory.Exists))

@@ -2,6 +2,7 @@ using System.IO;
 using System.Net.Http;
 using System.Diagnostics;
 using System.IO.Compression;
+using System.Security.Cryptography;
 using System.Text;
 using Renvivo.Licensing.Client;
 using Renvivo.Licensing.Domain;
@@ -317,7 +318,7 @@ public sealed class UpdateService
     public static string HashOf(string path)
     {
         using var fs = File.OpenRead(path);
-        return Convert.ToHexString(Renvivo.Licensing.Client.Net6Compat.HashStream(fs)).ToLowerInvariant();
+        return Convert.ToHexString(SHA256.HashData(fs)).ToLowerInvariant();
     }
 
     private void Log(string line)

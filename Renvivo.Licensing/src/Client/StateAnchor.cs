@@ -45,9 +45,3 @@ public static class StateMac
 
     public static string Iso(DateOnly date) => date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 }
-
-public static class Net6Compat
-{
-    /// <summary>SHA-256 of the stream, read from where it stands.</summary>
-    public static byte[] HashStream(Stream stream) => SHA256.HashData(stream);
-}
