@@ -22,10 +22,10 @@ public static class MunimQuestions
     public const string Route = "api/munim/questions";
     public const int MaxLines = 200;
     public const int MaxText = 200;
-    public static System.Collections.Generic.List<Line> Parse(string? scriptResult)
+    public static List<Line> Parse(string? scriptResult)
     {
-        var o = new System.Collections.Generic.List<Line>();
-        if (string.IsNullOrWhiteSpace(scriptResult) || scriptResult == "null") return o;
+        var lines = new List<Line>();
+        if (string.IsNullOrWhiteSpace(scriptResult) || scriptResult == "null") return lines;
         try
         {
             // The result is expected to be JSON twice over: a JSON string whose content is itself
@@ -33,20 +33,20 @@ public static class MunimQuestions
             // that is not a JSON string throws and ends in an empty list.
             var raw = JsonSerializer.Deserialize<string>(scriptResult) ?? "[]";
             using var doc = JsonDocument.Parse(raw);
-            if (doc.RootElement.ValueKind != JsonValueKind.Array) return o;
+            if (doc.RootElement.ValueKind != JsonValueKind.Array) return lines;
             foreach (var e in doc.RootElement.EnumerateArray())
             {
                 // Elements past the first 200 are ignored, not reported.
-                if (o.Count >= MaxLines) break;
+                if (lines.Count >= MaxLines) break;
                 // A non-object element, a missing key or a non-string value yields an empty
                 // string. Other values are clipped to the field's limit.
                 string S(string n, int max) => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String
                     ? Clip(v.GetString() ?? "", max) : "";
-                o.Add(new Line(S("t", MaxText), S("k", 12), S("a", 120), S("p", 120), S("at", 40)));
+                lines.Add(new Line(S("t", MaxText), S("k", 12), S("a", 120), S("p", 120), S("at", 40)));
             }
         }
-        catch (JsonException) { o.Clear(); }
-        return o;
+        catch (JsonException) { lines.Clear(); }
+        return lines;
     }
     /// <summary>True when the text is safe to send: not empty, no email, no run of
     /// seven or more digits (a phone number) and no GST tax-ID.
@@ -67,12 +67,12 @@ public static class MunimQuestions
     }
     /// <summary>POST the batch as JSON. Returns the number of lines handled: all of them
     /// on success or when none was safe to send, 0 on failure.</summary>
-    public static async Task<int> SendAsync(System.Net.Http.HttpClient http, string licenceId, string machineCode,
-                                            System.Collections.Generic.IReadOnlyList<Line> lines,
-                                            System.Threading.CancellationToken ct = default)
+    public static async Task<int> SendAsync(HttpClient http, string licenceId, string machineCode,
+                                            IReadOnlyList<Line> lines,
+                                            CancellationToken ct = default)
     {
         if (lines.Count == 0) return 0;
-        var rows = new System.Collections.Generic.List<object>();
+        var rows = new List<object>();
         foreach (var l in lines)
         {
             // Dropped lines are still counted in the returned total.

@@ -29,7 +29,7 @@ public static class PrinterPaper
         public double MaxHMm { get; set; }
         public double PrintableWMm { get; set; }                     // width of the area the printer can print on; 0 = unknown
         public double OriginXMm { get; set; }                        // where printing actually starts on the sheet
-        public List<(double W, double H)> Forms { get; set; } = new();  // the sizes the driver knows, (short, long) in mm
+        public List<(double ShortMm, double LongMm)> Forms { get; set; } = new();  // the sizes the driver knows, (short, long) in mm
         public double PaperWMm { get; set; }                         // the paper in the print ticket, short side; 0 = unknown
         public double PaperHMm { get; set; }
         /// <summary>
@@ -57,7 +57,7 @@ public static class PrinterPaper
         bool wantLandscape = wMm > hMm;
 
         // When the driver knows the sheet (or lists no forms at all), the page is that sheet with no page rule.
-        if (lim.Forms.Count == 0 || lim.Forms.Exists(f => onSheet(f.W, f.H)))
+        if (lim.Forms.Count == 0 || lim.Forms.Exists(f => onSheet(f.ShortMm, f.LongMm)))
             return new SheetPlan(sw, sh, wantLandscape, null);
 
         double pw = lim.PaperWMm, ph = lim.PaperHMm;
@@ -82,7 +82,7 @@ public static class PrinterPaper
     public static Limits Read(string? printer)
     {
         // About 0.2646 mm per unit, so 793.7 units round to 210.0 mm.
-        const double inchMm = 25.4 / 96.0;                           // PrintCapabilities works in 1/96-inch units
+        const double mmPerUnit = 25.4 / 96.0;                           // PrintCapabilities works in 1/96-inch units
         var lim = new Limits { Printer = (printer ?? "").Trim() };
         if (lim.Printer.Length == 0) return lim;
         try
@@ -108,19 +108,19 @@ public static class PrinterPaper
             var area = caps.PageImageableArea;
             if (area is not null)
             {
-                lim.PrintableWMm = Math.Round(area.ExtentWidth * inchMm, 1);
-                lim.OriginXMm = Math.Round(area.OriginWidth * inchMm, 1);
+                lim.PrintableWMm = Math.Round(area.ExtentWidth * mmPerUnit, 1);
+                lim.OriginXMm = Math.Round(area.OriginWidth * mmPerUnit, 1);
             }
             // Each form is stored short side first and rounded to 0.1 mm, so the same size listed
             // in either orientation compares alike in Plan.
             foreach (var m in caps.PageMediaSizeCapability)
                 if (m.Width is double w && m.Height is double h && w > 0 && h > 0)
-                    lim.Forms.Add((Math.Round(Math.Min(w, h) * inchMm, 1), Math.Round(Math.Max(w, h) * inchMm, 1)));
+                    lim.Forms.Add((Math.Round(Math.Min(w, h) * mmPerUnit, 1), Math.Round(Math.Max(w, h) * mmPerUnit, 1)));
             // The user's ticket wins over the queue default, so PaperWMm follows the paper
             // currently chosen.
             var ticket = queue.UserPrintTicket ?? queue.DefaultPrintTicket;
             if (ticket?.PageMediaSize is { Width: double pw, Height: double ph } && pw > 0 && ph > 0)
-            { lim.PaperWMm = Math.Round(Math.Min(pw, ph) * inchMm, 1); lim.PaperHMm = Math.Round(Math.Max(pw, ph) * inchMm, 1); }
+            { lim.PaperWMm = Math.Round(Math.Min(pw, ph) * mmPerUnit, 1); lim.PaperHMm = Math.Round(Math.Max(pw, ph) * mmPerUnit, 1); }
         }
         catch (Exception)
         {

@@ -115,26 +115,26 @@ public sealed class BillReadRouter
     /// </summary>
     public static List<string> Differences(ScannedBill a, ScannedBill b)
     {
-        var d = new List<string>();
+        var diffs = new List<string>();
         static bool Near(decimal? x, decimal? y) =>
             x is null || y is null ? x is null && y is null : Math.Abs(x.Value - y.Value) <= 0.011m;
 
-        if (Z(a.InvoiceNumber) != Z(b.InvoiceNumber)) d.Add("bill no");
-        if (a.InvoiceDate != b.InvoiceDate) d.Add("date");
-        if (Z(a.SupplierGstin) != Z(b.SupplierGstin)) d.Add("supplier GSTIN");
-        if (!Near(a.StatedTotal, b.StatedTotal)) d.Add("total");
+        if (Squash(a.InvoiceNumber) != Squash(b.InvoiceNumber)) diffs.Add("bill no");
+        if (a.InvoiceDate != b.InvoiceDate) diffs.Add("date");
+        if (Squash(a.SupplierGstin) != Squash(b.SupplierGstin)) diffs.Add("supplier GSTIN");
+        if (!Near(a.StatedTotal, b.StatedTotal)) diffs.Add("total");
 
-        if (a.Lines.Count != b.Lines.Count) { d.Add("line count"); return d; }
+        if (a.Lines.Count != b.Lines.Count) { diffs.Add("line count"); return diffs; }
         for (int i = 0; i < a.Lines.Count; i++)
         {
             var x = a.Lines[i]; var y = b.Lines[i];
             if (!Near(x.BilledQty, y.BilledQty) || !Near(x.PurchaseRate, y.PurchaseRate))
-                d.Add($"line {i + 1} qty/rate");
-            if (y.Hsn.Length > 0 && x.Hsn != y.Hsn) d.Add($"line {i + 1} HSN");
-            if (y.TaxRate is { } t && !Near(x.TaxRate, t)) d.Add($"line {i + 1} GST%");
+                diffs.Add($"line {i + 1} qty/rate");
+            if (y.Hsn.Length > 0 && x.Hsn != y.Hsn) diffs.Add($"line {i + 1} HSN");
+            if (y.TaxRate is { } t && !Near(x.TaxRate, t)) diffs.Add($"line {i + 1} GST%");
         }
-        return d;
+        return diffs;
     }
 
-    internal static string Z(string? s) => (s ?? "").Replace(" ", "").ToUpperInvariant();
+    internal static string Squash(string? s) => (s ?? "").Replace(" ", "").ToUpperInvariant();
 }
