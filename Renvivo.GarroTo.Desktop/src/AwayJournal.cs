@@ -114,7 +114,7 @@ public sealed class AwayJournal
         _path = Path.Combine(folder, FileName);
     }
 
-    public string Path_ => _path;
+    public string FilePath => _path;
 
     /// <summary>
     /// The seq the NEXT entry would take: one past the highest already in the file,

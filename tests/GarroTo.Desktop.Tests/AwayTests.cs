@@ -77,7 +77,7 @@ public class AwayTests
         var journal = new AwayJournal(dir.Path);
         journal.Append(Entry("a"));
         journal.Append(Entry("b"));
-        File.AppendAllText(journal.Path_, "{\"seq\":3,\"id\":\"x");
+        File.AppendAllText(journal.FilePath, "{\"seq\":3,\"id\":\"x");
 
         var torn = journal.Read();
         Assert.True(torn.Ok && torn.TornLastLine);
@@ -87,8 +87,8 @@ public class AwayTests
         Assert.True(after.Ok);
         Assert.Equal(new[] { "a", "b", "c" }, after.Entries.Select(e => e.RecordId));
 
-        var lines = File.ReadAllLines(journal.Path_);
-        File.WriteAllLines(journal.Path_, [lines[0], "not json", lines[1]]);
+        var lines = File.ReadAllLines(journal.FilePath);
+        File.WriteAllLines(journal.FilePath, [lines[0], "not json", lines[1]]);
         Assert.Equal(2, journal.Read().CorruptAtLine);
         Assert.False(journal.Read().Ok);
     }
