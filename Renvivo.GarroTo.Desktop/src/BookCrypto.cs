@@ -36,20 +36,20 @@ namespace Renvivo.GarroTo.Desktop
             return System.Convert.ToHexString(key);
         });
 
-        private static string Pragma => "\"x'" + KeyHex.Value + "'\"";
+        private static string KeyLiteral => "\"x'" + KeyHex.Value + "'\"";
 
         // Every connection to a sealed book presents the same raw key.
         internal static void Unlock(SqliteConnection cn)
         {
             using var x = cn.CreateCommand();
-            x.CommandText = "PRAGMA key = " + Pragma + ";";
+            x.CommandText = "PRAGMA key = " + KeyLiteral + ";";
             x.ExecuteNonQuery();
         }
 
         internal static void Attach(SqliteConnection cn, string path, string alias)
         {
             using var x = cn.CreateCommand();
-            x.CommandText = "ATTACH DATABASE $p AS \"" + (alias ?? "").Replace("\"", "\"\"") + "\" KEY " + Pragma + ";";
+            x.CommandText = "ATTACH DATABASE $p AS \"" + (alias ?? "").Replace("\"", "\"\"") + "\" KEY " + KeyLiteral + ";";
             x.Parameters.AddWithValue("$p", path);
             x.ExecuteNonQuery();
         }
@@ -163,7 +163,7 @@ namespace Renvivo.GarroTo.Desktop
             File.Move(path, bak);
             File.SetLastWriteTimeUtc(bak, DateTime.UtcNow);         // the grace days count from the sealing
             File.Move(enc, path);
-            System.IO.File.WriteAllText(bak + ".opens", "0");
+            File.WriteAllText(bak + ".opens", "0");
 
             // Sweep any sidecar the old build left behind for the sealed database.
             foreach (string s in new[] { path + "-wal", path + "-shm" })
@@ -171,12 +171,12 @@ namespace Renvivo.GarroTo.Desktop
         }
 
         internal static void EncryptStrayBackups(string booksFolder,
-                                                 System.Action<string>? log = null)
+                                                 Action<string>? log = null)
         {
-            foreach (string leaf in new[] { "Backups", System.IO.Path.Combine("Backups", "Years") })
+            foreach (string leaf in new[] { "Backups", Path.Combine("Backups", "Years") })
             {
-                string folder = System.IO.Path.Combine(booksFolder, leaf);
-                if (!System.IO.Directory.Exists(folder)) continue;
+                string folder = Path.Combine(booksFolder, leaf);
+                if (!Directory.Exists(folder)) continue;
 
                 string[] files;
                 try { files = StorageNames.Files(folder, StorageNames.BackupGlobs).Select(f => f.FullName).ToArray(); }
@@ -189,20 +189,20 @@ namespace Renvivo.GarroTo.Desktop
                         if (IsPlainSqlite(p))
                         {
                             EncryptInPlace(p);
-                            log?.Invoke("encrypted a backup left plain by an older build: " + System.IO.Path.GetFileName(p));
+                            log?.Invoke("encrypted a backup left plain by an older build: " + Path.GetFileName(p));
                         }
                         RetirePlainOriginal(p, log);
                     }
-                    catch (System.Exception ex)
+                    catch (Exception ex)
                     {
-                        log?.Invoke("could not encrypt " + System.IO.Path.GetFileName(p) + ": " + ex.Message);
+                        log?.Invoke("could not encrypt " + Path.GetFileName(p) + ": " + ex.Message);
                     }
                 }
             }
         }
 
         internal static void RetirePlainOriginal(string path,
-                                                 System.Action<string>? log = null)
+                                                 Action<string>? log = null)
         {
             string orig  = path + ".plain.bak";
             string stamp = orig + ".opens";
@@ -226,8 +226,8 @@ namespace Renvivo.GarroTo.Desktop
                 if (!IsOurs(path)) return;      // never throw away a plain copy we cannot replace
 
                 File.Delete(orig);
-                if (File.Exists(stamp)) System.IO.File.Delete(stamp);
-                log?.Invoke("removed the plain copy of " + System.IO.Path.GetFileName(path) +
+                if (File.Exists(stamp)) File.Delete(stamp);
+                log?.Invoke("removed the plain copy of " + Path.GetFileName(path) +
                             " after " + KeepPlainForOpens + " clean opens");
             }
             catch

@@ -44,9 +44,9 @@ namespace Renvivo.GarroTo.Desktop
             if (start + YearMid.Length > key.Length) return null;
             if (string.CompareOrdinal(key, start, YearMid, 0, YearMid.Length) != 0) return null;
 
-            int year = start + YearMid.Length;
-            int cut  = key.IndexOf(':', year);
-            return cut > year ? key[year..cut] : null;
+            int yearStart = start + YearMid.Length;
+            int cut  = key.IndexOf(':', yearStart);
+            return cut > yearStart ? key[yearStart..cut] : null;
         }
 
         /// <summary>The table a scoped key names after its year, or null when it names none.</summary>

@@ -19,18 +19,18 @@ namespace Renvivo.GarroTo.Desktop
 {
     public sealed partial class LocalStore : IBookStore, IDisposable
     {
-        private readonly System.Collections.Generic.HashSet<string> _accReady = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+        private readonly HashSet<string> _accReady = new HashSet<string>(StringComparer.Ordinal);
         /// <summary>
         /// Book revisions keyed by (companyId, year), holding the count of book changes and the
         /// writer of the latest one; BooksRevision reads this and NoteRevision updates it.
         /// </summary>
-        private readonly System.Collections.Generic.Dictionary<(string c, string y), (long v, string w)> _bookRevs = new System.Collections.Generic.Dictionary<(string c, string y), (long v, string w)>();
+        private readonly Dictionary<(string companyId, string year), (long rev, string writer)> _bookRevs = new Dictionary<(string companyId, string year), (long rev, string writer)>();
         private string _globalWriter = "";
         /// <summary>
         /// Inbox revision counts per (companyId, year), advanced only for keys ending ":awayInbox"
         /// and kept apart from _bookRevs.
         /// </summary>
-        private readonly System.Collections.Generic.Dictionary<(string c, string y), long> _inboxRevs = new System.Collections.Generic.Dictionary<(string c, string y), long>();
+        private readonly Dictionary<(string companyId, string year), long> _inboxRevs = new Dictionary<(string companyId, string year), long>();
         private readonly object _gate = new object();
         /// <summary>
         /// Open connections by file path, ignoring case; ChangesSince treats a path listed here as
@@ -47,10 +47,10 @@ namespace Renvivo.GarroTo.Desktop
         /// Returns upserted row values and deleted ids per entity after sequence `since`, plus the
         /// file's current epoch and head sequence. The caller passes these back on its next call.
         /// </summary>
-        public ChangeSet ChangesSince(string companyId, string year, string epoch, long since, System.Collections.Generic.IReadOnlyList<string> entities, int cap = 5000)
+        public ChangeSet ChangesSince(string companyId, string year, string epoch, long since, IReadOnlyList<string> entities, int cap = 5000)
         {
-            var res = new System.Collections.Generic.Dictionary<string, KeyChanges>(StringComparer.Ordinal);
-            var absent = new KeyChanges(true, System.Array.Empty<string>(), System.Array.Empty<string>());
+            var res = new Dictionary<string, KeyChanges>(StringComparer.Ordinal);
+            var absent = new KeyChanges(true, Array.Empty<string>(), Array.Empty<string>());
             // Missing arguments give an empty epoch, head 0 and no entity entries at all, which is
             // different from entries marked absent.
             if (string.IsNullOrEmpty(companyId) || string.IsNullOrEmpty(year) || entities == null || entities.Count == 0)
@@ -83,10 +83,10 @@ namespace Renvivo.GarroTo.Desktop
                 {
                     if (reset) { res[e] = absent; continue; }
                     var k = CompanyYearKey(companyId, year, e);
-                    var ids = new System.Collections.Generic.List<string>();
+                    var ids = new List<string>();
                     // seen removes duplicate ids, so a record changed several times is reported
                     // once, at its first position in sequence order.
-                    var seen = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+                    var seen = new HashSet<string>(StringComparer.Ordinal);
                     bool overflow = false;
                     using (var q = c.CreateCommand())
                     {
@@ -113,8 +113,8 @@ namespace Renvivo.GarroTo.Desktop
                     {
                         res[e] = absent; continue;
                     }
-                    var ups = new System.Collections.Generic.List<string>();
-                    var dels = new System.Collections.Generic.List<string>();
+                    var ups = new List<string>();
+                    var dels = new List<string>();
                     // Each id resolves to its current stored row; an id with no row now is
                     // reported as deleted.
                     foreach (var id in ids)
@@ -174,7 +174,7 @@ namespace Renvivo.GarroTo.Desktop
                 var slots = JsonArraySplice.Scan(src, purchaseKey ? null : uniqueField);
                 if (slots == null) return ClaimResult.Failed;
 
-                int i = -1;
+                int ownSlot = -1;
                 // If the record already exists and its stored number equals the claim, the claim
                 // is cleared. Re-saving a purchase without renumbering then never collides with
                 // older duplicates.
@@ -184,13 +184,13 @@ namespace Renvivo.GarroTo.Desktop
                     if (own >= 0)
                     {
                         var curSpan = src.AsSpan(slots[own].Start, slots[own].End - slots[own].Start);
-                        string? renumCur = NumOfText(key, System.Text.Encoding.UTF8.GetString(curSpan));
-                        if (string.Equals(renumCur ?? "", claim, StringComparison.Ordinal)) claim = "";
+                        string? storedNum = NumOfText(key, System.Text.Encoding.UTF8.GetString(curSpan));
+                        if (string.Equals(storedNum ?? "", claim, StringComparison.Ordinal)) claim = "";
                     }
                 }
                 for (int k = 0; k < slots.Count; k++)
                 {
-                    if (string.Equals(slots[k].Id, recordId, StringComparison.Ordinal)) i = k;
+                    if (string.Equals(slots[k].Id, recordId, StringComparison.Ordinal)) ownSlot = k;
                     else if (claim.Length != 0)
                     {
                         // Example for a plain field: a slot field " INV-7 " becomes "inv-7" and
@@ -200,13 +200,12 @@ namespace Renvivo.GarroTo.Desktop
                         if (string.Equals(cand, claim, StringComparison.Ordinal)) return ClaimResult.Taken;
                     }
                 }
-                var renderedNew = rec.ToJsonString();
-                var newRaw = System.Text.Encoding.UTF8.GetBytes(renderedNew);
+                var newRaw = System.Text.Encoding.UTF8.GetBytes(rec.ToJsonString());
                 // A byte-identical replacement returns Ok without writing, so no change is logged
                 // and no revision advances.
-                if (i >= 0 && newRaw.AsSpan().SequenceEqual(JsonArraySplice.Raw(src, slots[i]))) return ClaimResult.Ok;
+                if (ownSlot >= 0 && newRaw.AsSpan().SequenceEqual(JsonArraySplice.Raw(src, slots[ownSlot]))) return ClaimResult.Ok;
 
-                var outText = JsonArraySplice.Build(src, slots, i, newRaw);
+                var outText = JsonArraySplice.Build(src, slots, ownSlot, newRaw);
                 // The array text is rewritten whole with a UTC round-trip timestamp; change and
                 // revision notes follow only a successful write.
                 if (!PutRawUnlocked(path, key, outText, DateTime.UtcNow.ToString("O"))) return ClaimResult.Failed;
@@ -225,9 +224,9 @@ namespace Renvivo.GarroTo.Desktop
             int size,
             string writer)
         {
-            var recovery = new Dictionary<string, AwayGrant.NumberBlock>(StringComparer.Ordinal);
+            var blocks = new Dictionary<string, AwayGrant.NumberBlock>(StringComparer.Ordinal);
             if (string.IsNullOrEmpty(key) || fields == null || fields.Count == 0)
-                return (false, recovery);
+                return (false, blocks);
             lock (_gate)
             {
                 ObjectDisposedException.ThrowIf(_disposed, this);
@@ -239,7 +238,7 @@ namespace Renvivo.GarroTo.Desktop
                 else
                 {
                     try { doc = JsonNode.Parse(text) as JsonObject ?? new JsonObject(); }
-                    catch (JsonException) { return (false, recovery); }
+                    catch (JsonException) { return (false, blocks); }
                 }
 
                 var before = new Dictionary<string, long>(StringComparer.Ordinal);
@@ -254,7 +253,7 @@ namespace Renvivo.GarroTo.Desktop
                 // Every entry of cut.After overwrites its field in the document; the blocks are
                 // kept for the return value.
                 var cut = AwayPolicy.CutBlocks(before, size);
-                recovery = cut.Blocks;
+                blocks = cut.Blocks;
                 foreach (var kv in cut.After)
                     doc[kv.Key] = JsonValue.Create(kv.Value);
 
@@ -264,7 +263,7 @@ namespace Renvivo.GarroTo.Desktop
                     return (false, new Dictionary<string, AwayGrant.NumberBlock>(StringComparer.Ordinal));
                 NoteChange(key);
                 NoteRevision(key, writer);
-                return (true, recovery);
+                return (true, blocks);
             }
         }
 
@@ -352,14 +351,14 @@ namespace Renvivo.GarroTo.Desktop
                 if (slots == null) return (false, 0);
                 int i = JsonArraySplice.IndexOf(slots, recordId);
                 if (i < 0) return (false, 0);
-                JsonObject row2;
-                try { row2 = JsonNode.Parse(JsonArraySplice.Raw(src, slots[i])) as JsonObject; if (row2 == null) return (false, 0); }
+                JsonObject arrayRow;
+                try { arrayRow = JsonNode.Parse(JsonArraySplice.Raw(src, slots[i])) as JsonObject; if (arrayRow == null) return (false, 0); }
                 catch (JsonException) { return (false, 0); }
-                var newValue2 = ApplyAdjustment(row2, field, delta, writer);
-                var outText = JsonArraySplice.Build(src, slots, i, System.Text.Encoding.UTF8.GetBytes(row2.ToJsonString()));
+                var arrayNewValue = ApplyAdjustment(arrayRow, field, delta, writer);
+                var outText = JsonArraySplice.Build(src, slots, i, System.Text.Encoding.UTF8.GetBytes(arrayRow.ToJsonString()));
                 if (!PutRawUnlocked(path, key, outText, DateTime.UtcNow.ToString("O"))) return (false, 0);
                 NoteChange(key); NoteRevision(key, writer);
-                return (true, newValue2);
+                return (true, arrayNewValue);
             }
         }
 
@@ -367,9 +366,9 @@ namespace Renvivo.GarroTo.Desktop
         /// Applies several adjustments to one key and returns a result per change, in order. A
         /// failing change adds (false, 0) and does not stop the rest.
         /// </summary>
-        public System.Collections.Generic.List<(bool Found, double NewValue)> AdjustMany(string key, System.Collections.Generic.IReadOnlyList<(string recordId, string field, double delta)> changes, string writer)
+        public List<(bool Found, double NewValue)> AdjustMany(string key, IReadOnlyList<(string recordId, string field, double delta)> changes, string writer)
         {
-            var results = new System.Collections.Generic.List<(bool, double)>(changes != null ? changes.Count : 0);
+            var results = new List<(bool, double)>(changes != null ? changes.Count : 0);
             if (string.IsNullOrEmpty(key) || changes == null || changes.Count == 0) return results;
             lock (_gate)
             {
@@ -430,7 +429,7 @@ namespace Renvivo.GarroTo.Desktop
             }
         }
 
-        System.Collections.Generic.List<(bool Found, double NewValue)> IBookStore.AdjustMany(string key, System.Collections.Generic.IReadOnlyList<(string recordId, string field, double delta)> changes)
+        List<(bool Found, double NewValue)> IBookStore.AdjustMany(string key, IReadOnlyList<(string recordId, string field, double delta)> changes)
             => AdjustMany(key, changes, null);
 
         /// <summary>
@@ -468,15 +467,15 @@ namespace Renvivo.GarroTo.Desktop
             {
                 // If CompanyYearOf cannot read company and year from an inbox key, the key falls
                 // through to the book or global counter below.
-                if (CompanyYearOf(key) is var inboxOf && inboxOf.HasValue) { _inboxRevs[inboxOf.Value] = (_inboxRevs.TryGetValue(inboxOf.Value, out var n) ? n : 0) + 1; return; }
+                if (CompanyYearOf(key) is { } inboxOf) { _inboxRevs[inboxOf] = (_inboxRevs.TryGetValue(inboxOf, out var n) ? n : 0) + 1; return; }
             }
             // A null writer is stored as "", matching the "" that BooksRevision reports for
             // unknown books.
             var w = writer ?? "";
             // Keys with a company and year advance that book's revision; all other keys advance
             // the global revision.
-            if (CompanyYearOf(key) is var cy && cy.HasValue)
-            { _bookRevs[cy.Value] = ((_bookRevs.TryGetValue(cy.Value, out var t) ? t.v : 0) + 1, w); }
+            if (CompanyYearOf(key) is { } cy)
+            { _bookRevs[cy] = ((_bookRevs.TryGetValue(cy, out var t) ? t.rev : 0) + 1, w); }
             else { _globalRev++; _globalWriter = w; }
         }
 
@@ -496,10 +495,10 @@ namespace Renvivo.GarroTo.Desktop
         /// </summary>
         private string? ReadRawUnlocked(string path, string key)
         {
-            using var c = Conn(path).CreateCommand();
-            c.CommandText = "SELECT value FROM kv WHERE key = $k;";
-            c.Parameters.AddWithValue("$k", key);
-            string? v = c.ExecuteScalar() as string;
+            using var q = Conn(path).CreateCommand();
+            q.CommandText = "SELECT value FROM kv WHERE key = $k;";
+            q.Parameters.AddWithValue("$k", key);
+            string? v = q.ExecuteScalar() as string;
             return string.Equals(v, RowsSentinel, StringComparison.Ordinal)
                 ? AssembleRows(Conn(path), key, "main") : v;
         }
@@ -931,7 +930,7 @@ namespace Renvivo.GarroTo.Desktop
         private static string CompanyYearKey(string companyId, string year, string entity)
             => BookFiles.CompanyKeyHead + companyId + BookFiles.YearMid + year + ":" + entity;
 
-        private static (string c, string y)? CompanyYearOf(string key)
+        private static (string companyId, string year)? CompanyYearOf(string key)
             => BookFiles.CompanyIdOf(key) is { } c && BookFiles.YearOf(key) is { } y ? (c, y) : null;
 
         /// <summary>The store's own keys (the folder map, the epoch): never a book change, never listed.</summary>
